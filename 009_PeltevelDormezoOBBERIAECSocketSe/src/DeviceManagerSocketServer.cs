@@ -1,0 +1,129 @@
+using System;
+using System.Net.Sockets;
+
+using Peltevel.Dormezo.OBBERIA.EC.Utilities;
+
+using Peltevel.Dormezo.OBBERIA.EC.Messages;
+
+using Peltevel.Dormezo.OBBERIA.EC.Sockets.Common.Readers;
+
+namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
+{
+    /// <summary>
+    /// XML server for device managers and apps, which can listen on a list of ports; replies go to
+    /// a named program through WorkerSockets.
+    /// </summary>
+    public class DeviceManagerSocketServer : BaseSocketServer
+    {
+        public event Delegates.RunningDevicesRequestHandler OnRunningDevicesRequest;
+        public event Delegates.DeviceManagerEventRequestHandler OnDeviceArrivalEventRequest;
+        public event Delegates.DeviceManagerEventRequestHandler OnDeviceRemovalEventRequest;
+        public event Delegates.DeviceManagerEventRequestHandler OnHandshakeEventRequest;
+        public event Delegates.DeviceManagerEventRequestHandler OnPingEventRequest;
+
+        // Need port number for constructor
+        public DeviceManagerSocketServer(int portNo) : base(portNo) 
+        {
+            Reader = new XmlSocketReader();
+        }
+
+        public DeviceManagerSocketServer(System.Collections.Generic.List<int> portNumbers) : base(portNumbers) 
+        {
+            Reader = new XmlSocketReader();
+        }
+
+        /// <summary>
+        /// Sends to the socket registered for programName at handshake; if nothing is registered
+        /// the message is dropped.
+        /// </summary>
+        public void Send(SocketMessage message, string programName)
+        {
+            Socket workerSocket = WorkerSockets.GetSocket(programName);
+
+            Send(message, workerSocket);
+        }
+
+        protected override void ProcessMessage(byte[] messageBytes)
+        {
+            string message = string.Empty;
+
+            // Unlike the other servers, this one registers a socket only on a connect handshake,
+            // not on every message.
+            try
+            {               
+                // Decoded as ASCII, so any byte above 127 becomes '?' before parsing.
+                message = System.Text.Encoding.ASCII.GetString(messageBytes);
+                MessageType messageType = MessageUtility.GetXmlMessageType(message);
+
+                switch (messageType)
+                {
+                    case MessageType.GetRunningDevcieRequest:
+
+                        ClientCommandRequest runningDevicesRequest = MessageSerializer.Deserialize<ClientCommandRequest>(message);
+
+                        if (OnRunningDevicesRequest != null)
+                            OnRunningDevicesRequest(runningDevicesRequest);
+                        break;
+
+                    case MessageType.SendConnectRequest:
+
+                        DeviceManagerEventRequest handshakeEventRequest = MessageSerializer.Deserialize<DeviceManagerEventRequest>(message);
+
+                        // The VDM name is used when present, otherwise the APP name; if both are
+                        // missing, the null access is caught below and the handshake event is not
+                        // raised.
+                        if (handshakeEventRequest.Connect.VDM != null)
+                        {
+                            //Add the worker socket to the collection
+                            WorkerSockets.Add(_WorkerSocket,handshakeEventRequest.Connect.VDM.VDMName);
+                        }
+                        else
+                        {
+                            //Add the worker socket to the collection
+                            WorkerSockets.Add(_WorkerSocket, handshakeEventRequest.Connect.APP.AppName);
+                        }
+
+                        // Raised only after the socket is registered, so a handler can reply by
+                        // program name at once.
+                        if (OnHandshakeEventRequest != null)
+                            OnHandshakeEventRequest(handshakeEventRequest);
+                        break;
+
+                    case MessageType.SendPingRequest:
+                        DeviceManagerEventRequest PingEventRequest = MessageSerializer.Deserialize<DeviceManagerEventRequest>(message);
+
+                        if (OnPingEventRequest != null)
+                            OnPingEventRequest(PingEventRequest);
+                        break;
+
+                    case MessageType.SendDeviceArrivalRequest:
+                        
+                        DeviceManagerEventRequest deviceArrivalEvent = MessageSerializer.Deserialize<DeviceManagerEventRequest>(message);
+
+                        if (OnDeviceArrivalEventRequest != null)
+                            OnDeviceArrivalEventRequest(deviceArrivalEvent);
+                        break;
+
+                    case MessageType.SendDeviceRemovalRequest:
+
+                        DeviceManagerEventRequest deviceRemovalEvent = MessageSerializer.Deserialize<DeviceManagerEventRequest>(message);
+
+                        if (OnDeviceRemovalEventRequest != null)
+                            OnDeviceRemovalEventRequest(deviceRemovalEvent);
+                        break;
+
+                    // Unknown types are logged as warnings and otherwise ignored.
+                    default:
+                        TraceLogger.Log(string.Format("Event not raised by the DevicemanagerSocketServer.ProcessMessage() for MessageType:{0}", messageType),
+                            _TraceCategoryName, Common.Warning.ToString());
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                TraceLogger.Log(string.Format("Error while processing XML message Exception:{0} in DevicemanagerSocketServer.ProcessMessage()",
+                    ex.StackTrace), _TraceCategoryName, Common.Warning.ToString());
+            }
+        }
+    }
+}
