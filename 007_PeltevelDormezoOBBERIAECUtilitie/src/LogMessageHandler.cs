@@ -89,5 +89,32 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Utilities
         /// the numeric values.
         /// </summary>
         QSS,
+
+        /// <summary>
+        /// Categories used by the VDM, the device manager and the socket layers. Appended after
+        /// the members above so their values stay as they were.
+        /// </summary>
+        General,
+        ProtocolHandshake,
+        ProtocolHeartbeat,
+        DeviceArrival,
+        DeviceRemoval,
+        SubscriptionRequest,
+        SubscriptionResponse,
+        SampleRequest,
+        SampleResponse,
+        VDM,
+        Activity,
+        Warning,
+        Handshake,
+        HandshakeResponse,
+        Ping,
+        RunningDevice,
+        RunningDeviceResponse,
+        DeviceManagerService,
+        DeviceManager,
+        FileOnly,
+        Network,
+        SocketServer,
     }
 }

@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Diagnostics;
 
 using MessageType = Peltevel.Dormezo.OBBERIA.EC.Messages.MessageType;
 using CorrelationIDDictionary = Peltevel.Dormezo.OBBERIA.EC.Messages.CorrelationIDDictionary;
@@ -24,17 +25,20 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
     /// a loop, reads through the derived class's Reader, and hands each complete request to
     /// ProcessMessage on the thread pool.
     /// </summary>
-    public abstract class BaseSocketServer
+    public abstract class BaseSocketServer : IDisposable
     {
         // used for logging purposes
         protected const string _TraceCategoryName = "Socket";
 
         // Shared Event variable accross all classes derived from BaseSocketServer
         public delegate void SocketServerStartedHandler();
-        public event SocketServerStartedHandler OnSocketServerStarted;
+        public event Delegates.SocketServerStartedHandler OnSocketServerStarted;
 
-        // Connecting to the Local Host IP Address, pretty standard
-        private static IPAddress _LocalIPAddress = IPAddress.Loopback;
+        // Connecting to the Local Host IP Address unless the caller names the address to bind
+        private IPAddress _LocalIPAddress = IPAddress.Loopback;
+
+        // Size of the socket buffers and of each read
+        private const int BufferSize = 32768;
 
         // Integer list collection to hold port numbers to start listening on
         private List<int> _PortNumbers;
@@ -79,6 +83,16 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
         {
             _PortNumbers = new List<int>();
             _PortNumbers.Add(portNo);
+        }
+
+        public BaseSocketServer(IPAddress ipAddress, List<int> portNumbers) : this(portNumbers)
+        {
+            _LocalIPAddress = ipAddress;
+        }
+
+        public BaseSocketServer(IPAddress ipAddress, int portNo) : this(portNo)
+        {
+            _LocalIPAddress = ipAddress;
         }
         #endregion
 
@@ -137,7 +151,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                             // the scan starts again from the first port.
                             if (numberOfRetries > 0)
                             {
-                                TraceLogger.Log("Bind already in use exception:  Waiting for another " + numberOfRetries + " seconds.", "WARNING", Common.Socket.ToString());
+                                TraceLogger.Log("Bind already in use exception:  Waiting for another " + numberOfRetries + " seconds.", TraceEventType.Warning, LogType.SocketServer);
                                 Thread.Sleep(1000);
                                 numberOfRetries--;
                                 // Set to -1 because the loop's index++ brings it back to 0.
@@ -145,7 +159,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                             }
                             else
                             {
-                                TraceLogger.Log("Timed out waiting for socket to free up.", "ERROR", Common.Socket.ToString());
+                                TraceLogger.Log("Timed out waiting for socket to free up.", TraceEventType.Error, LogType.SocketServer);
                                 // The rethrow keeps the original SocketException so callers see
                                 // the real bind error.
                                 throw;
@@ -161,10 +175,10 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             }
 
             // Set the receive and send buffer sizes of the listening socket.
-            localListener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, SocketState.BufferSize);
+            localListener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, BufferSize);
             // Accepted sockets get the same sizes again in AcceptCallBack, since
-            // SocketState.BufferSize is also the read length.
-            localListener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, SocketState.BufferSize);
+            // BufferSize is also the read length.
+            localListener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, BufferSize);
 
             // Put the socket into listening mode, so it knows it has to respond to connections.
             // Technically, the 10 means "backlog", in that if the main thread in the function is doing
@@ -173,7 +187,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             localListener.Listen(10);
 
             // Log that we're now available for connection
-            TraceLogger.Log(string.Format("Socket server listening on Port:{0}", portNumberToUse), _TraceCategoryName, Common.Socket.ToString());
+            TraceLogger.Log(string.Format("Socket server listening on Port:{0}", portNumberToUse), TraceEventType.Information, LogType.SocketServer);
 
             // Raised on the thread that called Start, before the accept loop begins; handlers that
             // block here delay accepting.
@@ -255,12 +269,12 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                     _WorkerSocket.Close();
                 }
 
-                TraceLogger.Log(string.Format("Socket server listening on Port:{0} has shut down", _PortNumber), _TraceCategoryName, Common.Info.ToString());
+                TraceLogger.Log(string.Format("Socket server listening on Port:{0} has shut down", _PortNumber), TraceEventType.Information, LogType.SocketShutdown);
             }
             catch (Exception ex)
             {
                 TraceLogger.Log(string.Format("Socket server listening on Port:{0} has encountered errors while shutting down: Exception {1}, {2}", _PortNumber,
-                    ex.Message, ex.StackTrace), _TraceCategoryName, Common.Info.ToString());
+                    ex.Message, ex.StackTrace), TraceEventType.Error, LogType.SocketShutdown);
             }
             finally
             { 
@@ -269,6 +283,13 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                 Listener = null;
                 _WorkerSocket = null;
             }
+        }
+        /// <summary>
+        /// Shuts the server down.
+        /// </summary>
+        public void Dispose()
+        {
+            Shutdown();
         }
         #endregion
 
@@ -298,15 +319,15 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                     LingerOption lingerOption = new LingerOption(true, 10);
                     handler.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, lingerOption);
 
-                    handler.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, SocketState.BufferSize);
-                    handler.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, SocketState.BufferSize);
+                    handler.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, BufferSize);
+                    handler.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, BufferSize);
 
                     // Create the state object.  This is where buffer is read and the data is stored
-                    SocketState socketState = new SocketState();
+                    SocketState socketState = new SocketState(BufferSize);
                     socketState.Socket = handler;
 
                     // It all begins here, with the callback to the read notification
-                    handler.BeginReceive(socketState.ReadBuffer, 0, SocketState.BufferSize, 0,
+                    handler.BeginReceive(socketState.Buffer, 0, BufferSize, 0,
                     new AsyncCallback(ReadCallBack), socketState);
 
                     // let the accept loop continue
@@ -317,7 +338,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                     // The event is still set after a failed accept so the loop posts a new
                     // BeginAccept instead of waiting forever.
                     TraceLogger.Log(string.Format("BaseSocketServer.AcceptCallBack():Error during accept callback on Port:{0}, Exception:{1}, {2}",
-                        _PortNumber, ex.Message, ex.StackTrace), _TraceCategoryName, Common.Error.ToString());
+                        _PortNumber, ex.Message, ex.StackTrace), TraceEventType.Error, LogType.SocketConnect);
 
                     _ThreadNotifyingEvent.Set();
                 }
@@ -348,7 +369,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             {
                 // A failed EndReceive drops this session without another receive; the listener
                 // keeps accepting.
-                TraceLogger.Log(string.Format("BaseSocketServer.ReadCallBack(): Error while reading message on port:{0}, Exception:{1}, {2}", _PortNumber, ex.Message, ex.StackTrace), _TraceCategoryName, Common.Debug.ToString());
+                TraceLogger.Log(string.Format("BaseSocketServer.ReadCallBack(): Error while reading message on port:{0}, Exception:{1}, {2}", _PortNumber, ex.Message, ex.StackTrace), TraceEventType.Verbose, LogType.SocketRead);
                 return;
             }
             
@@ -356,20 +377,18 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             if (numBytesRead > 0)
             {
                 // Parse the request received byte stream.
-                // If the entire request is received return it otherwsie null
-                byte[] requestBytes = Reader.ParseRequest(numBytesRead, socketState);
-                // Null means the Reader is still gathering a partial message in socketState; the
-                // next receive continues it.
-                if (requestBytes != null)
+                // Every entire request received is returned; a partial one stays in socketState
+                // and the next receive continues it.
+                foreach (byte[] requestBytes in Reader.ParseRequest(numBytesRead, socketState))
                 {
-                    // Queue the request for processing
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessMessage), requestBytes);
+                    // Queue the request for processing, with the connection it came on
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessMessage), new object[] { requestBytes, socketState });
                 }
                 // Failures here are ignored, which ends reading for that socket without logging.
                 try
                 {
                     // Continue listening on the socket...
-                    sessionSocket.BeginReceive(socketState.ReadBuffer, 0, SocketState.BufferSize, 0, ReadCallBack, socketState);
+                    sessionSocket.BeginReceive(socketState.Buffer, 0, BufferSize, 0, ReadCallBack, socketState);
                 }
                 catch { }
             }
@@ -420,7 +439,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                     // away does not fill the log.
                     if (message.MessageType != MessageType.SampleResponse)
                     {
-                        TraceLogger.Log(string.Format("BaseSocketServer.Send():Error while sending message on server listening on Port:{0}, Exception:{1}, {2}", _PortNumber, ex.Message, ex.StackTrace), _TraceCategoryName, Common.Critical.ToString());
+                        TraceLogger.Log(string.Format("BaseSocketServer.Send():Error while sending message on server listening on Port:{0}, Exception:{1}, {2}", _PortNumber, ex.Message, ex.StackTrace), TraceEventType.Critical, LogType.SocketSend);
                     }
                 }
             }
@@ -428,9 +447,10 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
         #endregion
 
         /// <summary>
-        /// Called on a thread-pool thread with one complete request as parsed by Reader.
+        /// Called on a thread-pool thread with one complete request as parsed by Reader, and the
+        /// state of the connection it came on.
         /// </summary>
-        protected abstract void ProcessMessage(byte[] messageBytes);
+        protected abstract void ProcessMessage(byte[] messageBytes, SocketState socketState);
 
         // The queue doesn't catch exceptions for the function you
         // pass it, so we do so here, and log the error.
@@ -440,11 +460,12 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             // process under .NET rules for unhandled exceptions.
             try
             {
-                ProcessMessage((byte[])state);
+                object[] request = (object[])state;
+                ProcessMessage((byte[])request[0], (SocketState)request[1]);
             }
             catch (Exception ex)
             {
-                TraceLogger.Log("ProcessMessage failed with: " + ex.StackTrace.ToString(), "ERROR", "ThreadPool");
+                TraceLogger.Log("ProcessMessage failed with: " + ex.StackTrace.ToString(), TraceEventType.Error, LogType.SocketProcessMessage);
                 throw ex;
             }
         }

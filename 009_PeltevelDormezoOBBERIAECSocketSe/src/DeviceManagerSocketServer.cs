@@ -1,17 +1,20 @@
 using System;
+using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 
 using Peltevel.Dormezo.OBBERIA.EC.Utilities;
 
 using Peltevel.Dormezo.OBBERIA.EC.Messages;
 
+using Peltevel.Dormezo.OBBERIA.EC.Sockets.Common;
 using Peltevel.Dormezo.OBBERIA.EC.Sockets.Common.Readers;
 
 namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
 {
     /// <summary>
     /// XML server for device managers and apps, which can listen on a list of ports; replies go to
-    /// a named program through WorkerSockets.
+    /// the connection a request came on, or to a named program through WorkerSocketCollection.
     /// </summary>
     public class DeviceManagerSocketServer : BaseSocketServer
     {
@@ -32,18 +35,35 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             Reader = new XmlSocketReader();
         }
 
+        public DeviceManagerSocketServer(IPAddress ipAddress, System.Collections.Generic.List<int> portNumbers) : base(ipAddress, portNumbers)
+        {
+            Reader = new XmlSocketReader();
+        }
+
         /// <summary>
         /// Sends to the socket registered for programName at handshake; if nothing is registered
         /// the message is dropped.
         /// </summary>
         public void Send(SocketMessage message, string programName)
         {
-            Socket workerSocket = WorkerSockets.GetSocket(programName);
+            Socket workerSocket = WorkerSocketCollection.GetSocket(programName);
 
             Send(message, workerSocket);
         }
 
-        protected override void ProcessMessage(byte[] messageBytes)
+        /// <summary>
+        /// Sends to every connected client application (not to VDMs).
+        /// </summary>
+        public void SendToAllClients(SocketMessage message)
+        {
+            foreach (Socket clientSocket in WorkerSocketCollection.GetClientSockets())
+            {
+                if (clientSocket != null)
+                    Send(message, clientSocket);
+            }
+        }
+
+        protected override void ProcessMessage(byte[] messageBytes, SocketState socketState)
         {
             string message = string.Empty;
 
@@ -62,7 +82,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                         ClientCommandRequest runningDevicesRequest = MessageSerializer.Deserialize<ClientCommandRequest>(message);
 
                         if (OnRunningDevicesRequest != null)
-                            OnRunningDevicesRequest(runningDevicesRequest);
+                            OnRunningDevicesRequest(runningDevicesRequest, socketState);
                         break;
 
                     case MessageType.SendConnectRequest:
@@ -75,25 +95,25 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                         if (handshakeEventRequest.Connect.VDM != null)
                         {
                             //Add the worker socket to the collection
-                            WorkerSockets.Add(_WorkerSocket,handshakeEventRequest.Connect.VDM.VDMName);
+                            WorkerSocketCollection.Add(socketState.Socket, handshakeEventRequest.Connect.VDM.VDMName, true);
                         }
                         else
                         {
                             //Add the worker socket to the collection
-                            WorkerSockets.Add(_WorkerSocket, handshakeEventRequest.Connect.APP.AppName);
+                            WorkerSocketCollection.Add(socketState.Socket, handshakeEventRequest.Connect.APP.AppName, false);
                         }
 
                         // Raised only after the socket is registered, so a handler can reply by
                         // program name at once.
                         if (OnHandshakeEventRequest != null)
-                            OnHandshakeEventRequest(handshakeEventRequest);
+                            OnHandshakeEventRequest(handshakeEventRequest, socketState);
                         break;
 
                     case MessageType.SendPingRequest:
                         DeviceManagerEventRequest PingEventRequest = MessageSerializer.Deserialize<DeviceManagerEventRequest>(message);
 
                         if (OnPingEventRequest != null)
-                            OnPingEventRequest(PingEventRequest);
+                            OnPingEventRequest(PingEventRequest, socketState);
                         break;
 
                     case MessageType.SendDeviceArrivalRequest:
@@ -101,7 +121,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                         DeviceManagerEventRequest deviceArrivalEvent = MessageSerializer.Deserialize<DeviceManagerEventRequest>(message);
 
                         if (OnDeviceArrivalEventRequest != null)
-                            OnDeviceArrivalEventRequest(deviceArrivalEvent);
+                            OnDeviceArrivalEventRequest(deviceArrivalEvent, socketState);
                         break;
 
                     case MessageType.SendDeviceRemovalRequest:
@@ -109,20 +129,20 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                         DeviceManagerEventRequest deviceRemovalEvent = MessageSerializer.Deserialize<DeviceManagerEventRequest>(message);
 
                         if (OnDeviceRemovalEventRequest != null)
-                            OnDeviceRemovalEventRequest(deviceRemovalEvent);
+                            OnDeviceRemovalEventRequest(deviceRemovalEvent, socketState);
                         break;
 
                     // Unknown types are logged as warnings and otherwise ignored.
                     default:
                         TraceLogger.Log(string.Format("Event not raised by the DevicemanagerSocketServer.ProcessMessage() for MessageType:{0}", messageType),
-                            _TraceCategoryName, Common.Warning.ToString());
+                            TraceEventType.Warning, LogType.SocketProcessMessage);
                         break;
                 }
             }
             catch (Exception ex)
             {
                 TraceLogger.Log(string.Format("Error while processing XML message Exception:{0} in DevicemanagerSocketServer.ProcessMessage()",
-                    ex.StackTrace), _TraceCategoryName, Common.Warning.ToString());
+                    ex.StackTrace), TraceEventType.Warning, LogType.SocketProcessMessage);
             }
         }
     }

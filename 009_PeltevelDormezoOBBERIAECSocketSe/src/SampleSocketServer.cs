@@ -1,10 +1,13 @@
 using System;
+using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 
 using BERRequest = Peltevel.Dormezo.OBBERIA.EC.Messages.BERRequest;
 using BERRequestCode = Peltevel.Dormezo.OBBERIA.EC.Messages.BERRequestCode;
 
 using Peltevel.Dormezo.OBBERIA.EC.Utilities;
+using Peltevel.Dormezo.OBBERIA.EC.Sockets.Common;
 using Peltevel.Dormezo.OBBERIA.EC.Sockets.Common.Readers;
 using System.Runtime.CompilerServices;
 
@@ -19,7 +22,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
         // this message is specific to this socket server as it sends the sample image back to the client
         public delegate void SampleRequestHandler(BERRequest getSampleRequest);
 
-        public event SampleRequestHandler OnSampleRequest;
+        public event Delegates.SampleRequestHandler OnSampleRequest;
 
         // Need port number for constructor
         public SampleSocketServer(int portNo) : base(portNo) 
@@ -27,8 +30,13 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             Reader = new BERSocketReader();
         }
 
+        public SampleSocketServer(IPAddress ipAddress, int portNo) : base(ipAddress, portNo)
+        {
+            Reader = new BERSocketReader();
+        }
+
         // BERSocket Server passes along the byte stream which needs deserialization to the respecitve socket server
-        protected override void ProcessMessage(byte[] messageBytes)
+        protected override void ProcessMessage(byte[] messageBytes, SocketState socketState)
         {
             // Each message registers the last accepted socket under "Client", replacing any
             // earlier entry with that name.
@@ -52,7 +60,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             catch (Exception ex)
             {
                 TraceLogger.Log(string.Format("Error while processing Sample message Exception:{0} in SmapleSocketServer.ProcessMessage()",
-                                                ex.StackTrace), _TraceCategoryName, Common.Warning.ToString());
+                                                ex.StackTrace), TraceEventType.Warning, LogType.SocketProcessMessage);
             }
         }
     }

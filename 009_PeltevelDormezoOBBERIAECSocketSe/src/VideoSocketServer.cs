@@ -1,7 +1,10 @@
 using System;
+using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 
 using Peltevel.Dormezo.OBBERIA.EC.Utilities;
+using Peltevel.Dormezo.OBBERIA.EC.Sockets.Common;
 using Peltevel.Dormezo.OBBERIA.EC.Sockets.Common.Readers;
 
 
@@ -20,7 +23,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
         // this message is specific to this socket server as it sends the video frame back to the client
         public delegate void FrameRequestHandler(BERRequest getFrameRequest);
 
-        public event FrameRequestHandler OnFrameRequest;
+        public event Delegates.FrameRequestHandler OnFrameRequest;
 
         // Need port number for constructor
         public VideoSocketServer(int portNo) : base(portNo) 
@@ -28,8 +31,13 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             Reader = new BERSocketReader();
         }
 
+        public VideoSocketServer(IPAddress ipAddress, int portNo) : base(ipAddress, portNo)
+        {
+            Reader = new BERSocketReader();
+        }
+
         // BERSocket Server passes along the byte stream which needs deserialization to the respecitve socket server
-        protected override void ProcessMessage(byte[] messageBytes)
+        protected override void ProcessMessage(byte[] messageBytes, SocketState socketState)
         {
             // Registers under "Client", the same key the sample and XML servers use, so whichever
             // server handled the latest message owns the name.
@@ -54,7 +62,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             catch (Exception ex)
             {
                 TraceLogger.Log(string.Format("Error while processing Sample message Exception:{0} in VideoSocketServer.ProcessMessage()",
-                                                ex.StackTrace), _TraceCategoryName, Common.Warning.ToString());
+                                                ex.StackTrace), TraceEventType.Warning, LogType.SocketProcessMessage);
             }
         }
     }

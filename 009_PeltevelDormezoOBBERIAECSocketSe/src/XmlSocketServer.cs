@@ -1,9 +1,12 @@
 using System;
+using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 
 using Peltevel.Dormezo.OBBERIA.EC.Utilities;
 using Peltevel.Dormezo.OBBERIA.EC.Messages;
 
+using Peltevel.Dormezo.OBBERIA.EC.Sockets.Common;
 using Peltevel.Dormezo.OBBERIA.EC.Sockets.Common.Readers;
 
 namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
@@ -27,7 +30,12 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             Reader = new XmlSocketReader();
         }
 
-        protected override void ProcessMessage(byte[] messageBytes)
+        public XmlSocketServer(IPAddress ipAddress, int portNo) : base(ipAddress, portNo)
+        {
+            Reader = new XmlSocketReader();
+        }
+
+        protected override void ProcessMessage(byte[] messageBytes, SocketState socketState)
         {
             string message = string.Empty;
 
@@ -94,14 +102,14 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                     // Unknown or unsupported types are logged and otherwise ignored.
                     default:
                         TraceLogger.Log(string.Format("Event not raised by the XMLSocketServer.ProcessMessage() for MessageType:{0}", messageType),
-                            _TraceCategoryName, Common.Warning.ToString());
+                            TraceEventType.Warning, LogType.SocketProcessMessage);
                         break;
                 }
             }
             catch (Exception ex)
             {
                 TraceLogger.Log(string.Format("Error while processing XML message Exception:{0} in XMLSocketServer.ProcessMessage()",
-                    ex.StackTrace), _TraceCategoryName, Common.Warning.ToString());
+                    ex.StackTrace), TraceEventType.Warning, LogType.SocketProcessMessage);
             }
         }
     }

@@ -105,14 +105,14 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Sockets.Common.Readers
             byte[] extraData = new byte[totalLength - totalValue];
             Buffer.BlockCopy(allData, totalValue, extraData, 0, extraData.Length);
 
-            // Only one record is returned per call, so leftover bytes holding a whole second
-            // record stay buffered until the next read.
+            // Leftover bytes stay buffered, and any whole records among them are returned too.
             ret.Add(dataBlock);
             state.TotalDataBuffer.Clear();
 
             if (extraData.Length > 0)
             {
                 state.TotalDataBuffer.Add(extraData);
+                ret.AddRange(ParseRequest(0, state));
             }
 
             return ret;

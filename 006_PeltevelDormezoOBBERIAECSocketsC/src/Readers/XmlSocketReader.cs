@@ -23,9 +23,13 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Sockets.Common.Readers
         {
             List<byte[]> ret = new List<byte[]>();
 
-            // Each call decodes only the bytes of this read as ASCII; nothing is carried over
-            // between calls, so a message split across reads is not joined here.
-            string data = Encoding.ASCII.GetString(state.Buffer, 0, bytesRead);
+            // The text of this read is decoded as ASCII after any incomplete text kept from the
+            // reads before, so a message split across reads is joined here.
+            string data = string.Empty;
+            foreach (byte[] chunk in state.TotalDataBuffer)
+                data += Encoding.ASCII.GetString(chunk);
+            state.TotalDataBuffer.Clear();
+            data += Encoding.ASCII.GetString(state.Buffer, 0, bytesRead);
 
             // Keep in memory that we are reading data till we get xml terminator
             while (data != null && data.Length > 0)
@@ -37,11 +41,12 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Sockets.Common.Readers
                 // Check if anywhere xml terminator is existing. We do not require exact match
                 int terminatorLoc = data.IndexOf(xmlTerminator, StringComparison.CurrentCultureIgnoreCase);
 
-                // Returning here drops any incomplete trailing text along with the messages
-                // already found before it.
+                // The incomplete trailing text is kept in state for the next read; the messages
+                // already found before it are returned.
                 if (terminatorLoc == -1)
                 {
                     // there are no data remaining, so break and wait to get more data
+                    state.TotalDataBuffer.Add(Encoding.ASCII.GetBytes(data));
                     return ret;
                 }
 

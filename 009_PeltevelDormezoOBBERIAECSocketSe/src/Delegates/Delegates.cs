@@ -1,14 +1,16 @@
 using Peltevel.Dormezo.OBBERIA.EC.Messages;
+using Peltevel.Dormezo.OBBERIA.EC.Sockets.Common;
 
 namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer.Delegates
 {
     /// <summary>
     /// Handler signatures for the XML servers' events; each receives the deserialized message on a
-    /// thread-pool thread.
+    /// thread-pool thread. The device manager's handlers also get the state of the connection the
+    /// message came on, to reply on it.
     /// </summary>
-    public delegate void RunningDevicesRequestHandler(ClientCommandRequest runningDevicesRequest);
+    public delegate void RunningDevicesRequestHandler(ClientCommandRequest runningDevicesRequest, SocketState socketState);
 
-    public delegate void DeviceManagerEventRequestHandler(DeviceManagerEventRequest eventRequest);
+    public delegate void DeviceManagerEventRequestHandler(DeviceManagerEventRequest eventRequest, SocketState socketState);
 
     public delegate void DeviceCommandRequestHandler(DeviceCommandRequest commandRequest);
 
