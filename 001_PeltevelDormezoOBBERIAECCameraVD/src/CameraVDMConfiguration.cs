@@ -435,12 +435,17 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
 
         /// <summary>
         /// The balloon is shown only while the tray icon is visible. It is called from the polling
-        /// thread as well as the UI thread.
+        /// thread as well as the UI thread, and shown on the UI thread, which paints it.
         /// </summary>
         private void ShowConfigurationNotification(string msg)
         {
             if (_NotifyIconOfCameraConfiguration.Visible)
             {
+                if (InvokeRequired)
+                {
+                    BeginInvoke(new Action<string>(ShowConfigurationNotification), msg);
+                    return;
+                }
                 // The timeout is 5000 milliseconds, that is five seconds. Clicking the balloon
                 // opens the form through Form_Activated.
                 _NotifyIconOfCameraConfiguration.ShowBalloonTip(5000, "Incorrect default camera configuration", msg, ToolTipIcon.Warning);
@@ -704,6 +709,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
 
         private void LoadDMPortConfiguration()
         {
+            DMIPAddressNumber.Text = GetConfigParamValue(VDMServiceConfigFileName, DMIPAddressConfigKey);
             string socketPort = GetConfigParamValue(VDMServiceConfigFileName, DMSocketPortConfigKey);
             if (!string.IsNullOrEmpty(socketPort))
             {
@@ -789,8 +795,8 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
 
         private System.Configuration.Configuration GetConfigForFileName(string fileName)
         {
-            string codeBase = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase.Replace("file:///", string.Empty);
-            int length = codeBase.LastIndexOf('/');
+            string codeBase = new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
+            int length = codeBase.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
             codeBase = System.IO.Path.Combine(codeBase.Substring(0, length + 1), fileName);
 
             return ConfigurationManager.OpenExeConfiguration(codeBase);
