@@ -284,6 +284,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                 _WorkerSocket = null;
             }
         }
+
         /// <summary>
         /// Shuts the server down.
         /// </summary>
