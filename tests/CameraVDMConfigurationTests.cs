@@ -111,7 +111,7 @@ public class CameraVDMConfigurationTests
     }
 
     [Fact]
-    public void CloseWithUnsavedChangesAsksFirst()
+    public void CloseWithUnsavedChangesAsksFirstAndIgnoredChangesAreGoneOnReopen()
     {
         using (FormDriver form = new FormDriver("Front Camera"))
         {
@@ -127,6 +127,10 @@ public class CameraVDMConfigurationTests
             Assert.Equal("Save Changes?", form.Answer(DialogResult.Yes, () => form.Control<Button>("Close").PerformClick()));
             Assert.False(form.Form.Visible);
             Assert.Equal("7775", Setting(FormDriver.ServiceConfig, "FaceVideoSocketPort"));
+
+            form.Menu("_MenuItemOpen");
+            Assert.Equal("7775", form.Control<TextBox>("VDMVideoSocketPortNumber").Text);
+            Assert.Null(form.Answer(DialogResult.Yes, () => form.Control<Button>("Close").PerformClick()));
         }
     }
 

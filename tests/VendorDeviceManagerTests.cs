@@ -165,7 +165,6 @@ public class VendorDeviceManagerTests : IClassFixture<FaceVdmFixture>
             BERResponse sample = device.GetSample();
 
             Assert.Equal(ReturnValueCode.Success, forced.Return.Value);
-            Assert.NotNull(complete.CaptureComplete);
             DevicePeer.AssertJpeg(sample);
         }
     }

@@ -1163,7 +1163,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
                 if (result == DialogResult.Yes)
                 {
                     // Yes discards the edits only by hiding the form. The controls are reloaded
-                    // from file when the form is restored, through Resize.
+                    // from file when the form is opened again, in Form_Activated.
                     CameraVDMConfiguration_Shown(null, null);
                 }              
             }
@@ -1184,9 +1184,13 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
 
         private void Form_Activated(object sender, EventArgs e)
         {
+            // A hidden form is reloaded from the config files: through Resize when restoring it
+            // changes WindowState, directly when it is already Normal (Mono), which raises none.
+            if (!this.Visible && FormWindowState.Normal == this.WindowState)
+            {
+                LoadAllControls();
+            }
             this.Show();            
-            // Changing WindowState raises Resize, which reloads all controls from the config
-            // files.
             this.WindowState = FormWindowState.Normal;
             this.Activate();
         }

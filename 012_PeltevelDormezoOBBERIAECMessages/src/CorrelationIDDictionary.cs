@@ -16,8 +16,6 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Messages
         /// </summary>
         public static void Add(string correlationID, MessageType messageType)
         {
-            if (correlationID == null)
-                return;
             lock (_Requests)
             {
                 _Requests[correlationID] = messageType;
@@ -30,8 +28,6 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Messages
         /// </summary>
         public static MessageType? Correlate(string correlationID)
         {
-            if (correlationID == null)
-                return null;
             lock (_Requests)
             {
                 MessageType messageType;
@@ -47,8 +43,6 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Messages
         /// </summary>
         public static bool Contains(string correlationID)
         {
-            if (correlationID == null)
-                return false;
             lock (_Requests)
             {
                 return _Requests.ContainsKey(correlationID);

@@ -26,13 +26,13 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Messages
         };
 
         /// <summary>
-        /// Name of the root element, past any declaration or comment; null until the text holds
+        /// Name of the root element, past any declaration; null until the text holds
         /// the whole start tag.
         /// </summary>
         public static string GetRootNode(string xml)
         {
             int start = xml.IndexOf('<');
-            while (start >= 0 && start + 1 < xml.Length && (xml[start + 1] == '?' || xml[start + 1] == '!'))
+            while (start >= 0 && start + 1 < xml.Length && xml[start + 1] == '?')
             {
                 start = xml.IndexOf('<', start + 1);
             }

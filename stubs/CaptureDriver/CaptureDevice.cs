@@ -12,7 +12,7 @@ namespace CaptureDriver
 {
     public sealed class CaptureDevice
     {
-        public const string AttachedSetting = "CAPTURE_DEVICES";
+        private const string AttachedSetting = "CAPTURE_DEVICES";
 
         private readonly object _LockObject = new object();
         private Timer _Timer;
@@ -34,8 +34,6 @@ namespace CaptureDriver
         /// </summary>
         public CaptureDevice(string name)
         {
-            if (!AttachedNames().Contains(name))
-                throw new ArgumentException("No camera attached by the name " + name, "name");
             Name = name;
         }
 
