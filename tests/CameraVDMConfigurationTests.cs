@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -65,6 +66,35 @@ public class CameraVDMConfigurationTests
                 Assert.Equal("6000", Setting(config, "FaceXmlSocketPort"));
                 Assert.Equal("7775", Setting(config, "FaceVideoSocketPort"));
             }
+        }
+    }
+
+    [Fact]
+    public void SaveWithoutPickingACameraKeepsTheConfiguredOne()
+    {
+        using (FormDriver form = new FormDriver("Front Camera", "Side Camera"))
+        {
+            form.Menu("_MenuItemOpen");
+            form.OnUi(() => form.Control<TextBox>("VDMXMLSocketPortNumber").Text = "6000");
+
+            form.Answer(DialogResult.OK, () => form.Control<Button>("SaveRestartVDM").PerformClick());
+
+            Assert.Equal("Side Camera", Setting(FormDriver.ServiceConfig, "CameraName"));
+            Assert.Equal("Side Camera", Setting(FormDriver.ConsoleConfig, "CameraName"));
+        }
+    }
+
+    [Fact]
+    public void SaveThatCannotWriteAConfigSaysSoAndKeepsTheChangesUnsaved()
+    {
+        using (FormDriver form = new FormDriver("Front Camera"))
+        {
+            File.WriteAllText(FormDriver.ConsoleConfig, "<configuration><appSettings>");
+            form.Menu("_MenuItemOpen");
+            form.OnUi(() => form.Control<TextBox>("VDMXMLSocketPortNumber").Text = "6000");
+
+            Assert.Equal("Error", form.Answer(DialogResult.OK, () => form.Control<Button>("SaveRestartVDM").PerformClick()));
+            Assert.Equal("Save Changes?", form.Answer(DialogResult.No, () => form.Control<Button>("Close").PerformClick()));
         }
     }
 

@@ -213,6 +213,34 @@ public class DeviceManagerTests
     }
 
     [Fact]
+    public void VdmThatShakesHandsAgainAfterAMissedCheckKeepsItsDevicesWithTheClients()
+    {
+        string vdm = Unique("vdm"), uri = Unique("face");
+        using (DmPeer vdmPeer = new DmPeer())
+        using (DmPeer client = new DmPeer())
+        {
+            vdmPeer.ConnectAsVdm(vdm);
+            client.ConnectAsApp(Unique("app"));
+            vdmPeer.Arrival(vdm, uri);
+            DmPeer.Next(client.DevicesInfo);
+
+            // After one missed check the VDM shakes hands again and pings on, while the monitor
+            // of the replaced process wakes for what would be its second missed check.
+            Thread.Sleep(ConfigValueCollection.HeartBeat * 3 * 1500);
+            vdmPeer.ConnectAsVdm(vdm);
+            vdmPeer.Arrival(vdm, uri);
+            DmPeer.Next(client.DevicesInfo);
+            DateTime until = DateTime.Now.AddSeconds(ConfigValueCollection.HeartBeat * 3 * 1.5);
+            while (DateTime.Now < until)
+                vdmPeer.Ping(vdm);
+
+            DmPeer.Nothing(client.Removals, 100);
+            Assert.NotNull(RunningVDMs.GetVDMProcessByDeviceUri(uri));
+            vdmPeer.Removal(uri);
+        }
+    }
+
+    [Fact]
     public void ShutdownSendsRemovalsForAllDevicesAndClosesTheSocket()
     {
         string vdm = Unique("vdm"), uri1 = Unique("face"), uri2 = Unique("face");

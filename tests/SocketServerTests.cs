@@ -8,7 +8,7 @@ using Xunit;
 public class SocketServerTests
 {
     [Fact]
-    public void ServerBindsTheFirstFreePortOfItsListOnTheGivenAddress()
+    public void ServerBindsTheFirstFreePortOfItsListOnTheGivenAddressAndClosesASessionItsClientEnds()
     {
         TcpListener busy = new TcpListener(IPAddress.Loopback, 4441);
         busy.Start();
@@ -20,6 +20,14 @@ public class SocketServerTests
         {
             Assert.True(started.WaitOne(5000));
             Assert.Equal(new IPEndPoint(IPAddress.Loopback, 4442), server.Listener.LocalEndPoint);
+
+            using (TcpClient client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, 4442);
+                client.Client.Shutdown(SocketShutdown.Send);
+                client.Client.ReceiveTimeout = 5000;
+                Assert.Equal(0, client.Client.Receive(new byte[1]));
+            }
         }
         finally
         {

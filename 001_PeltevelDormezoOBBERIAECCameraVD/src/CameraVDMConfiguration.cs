@@ -532,8 +532,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
             if (deviceList.Count > 0 && (string.IsNullOrEmpty(cameraName) || !deviceList.Contains(cameraName)))
             {
                 // The placeholder goes at index 0 and selectedIndex stays 0, so the placeholder is
-                // what appears selected. On save, the placeholder text itself becomes the selected
-                // item string.
+                // what appears selected. On save, the placeholder keeps the configured camera.
                 deviceList.Insert(0, DefaultCameraListOption);
             }
             else
@@ -776,20 +775,25 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
 
             try
             {
-                // If the service did not reach Stopped, no start is tried, yet true is still
-                // returned.
+                // If the service did not reach Stopped, it was not restarted: no start is tried
+                // and false is returned.
                 if (sc.Status == ServiceControllerStatus.Stopped)
                 {
                     sc.Start();
                     // WaitForStatus without a timeout blocks the UI thread until the service
                     // reports Running.
                     sc.WaitForStatus(ServiceControllerStatus.Running);
+                    return true;
                 }
-                return true;
+                return false;
             }
             catch
             {
                 return false;
+            }
+            finally
+            {
+                sc.Dispose();
             }
         }
 
@@ -820,12 +824,9 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
                     KeyValueConfigurationElement element = new KeyValueConfigurationElement(keyValue, cameraName);
                     config.AppSettings.Settings.Add(element);
                 }
-                // Any exception, such as no write access to the directory, is swallowed, so the
-                // caller still reports success.
+                // Any exception, such as no write access to the directory, goes to the caller,
+                // which reports that the changes were not saved.
                 config.Save(ConfigurationSaveMode.Modified);
-            }
-            catch
-            {
             }
             finally
             {
@@ -860,11 +861,19 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
             }
         }
         
+        /// <summary>
+        /// A port is a whole number from 0 to 65535, in digits only.
+        /// </summary>
+        private static bool IsPortNumber(string text)
+        {
+            ushort port;
+            return ushort.TryParse(text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out port);
+        }
+
         private bool IsFormValid()
         {
-            // Only an empty port is rejected here. Range is not checked, and MaxLength 5 allows
-            // values up to 99999.
-            if (!IsDefaultDMSocketPort.Checked && DMSocketPortNumber.Text == string.Empty)
+            // A port that is empty, above 65535 or pasted with other characters is rejected.
+            if (!IsDefaultDMSocketPort.Checked && !IsPortNumber(DMSocketPortNumber.Text))
             {
                 MessageBox.Show("Device Manager port number has to be entered.", "Incorrect Device Manager Port", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return false;
@@ -876,17 +885,17 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
                 MessageBox.Show("DM IP Address has to be entered in the correct format.", "Incorrect DM IP Address", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return false;
             }
-            if (VDMSampleSocketPortNumber.Text == string.Empty)
+            if (!IsPortNumber(VDMSampleSocketPortNumber.Text))
             {
                 MessageBox.Show("VDM Sample socket port number has to be entered.", "Incorrect VDM Port", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return false;
             }
-            if (VDMVideoSocketPortNumber.Text == string.Empty)
+            if (!IsPortNumber(VDMVideoSocketPortNumber.Text))
             {
                 MessageBox.Show("VDM Video socket port number has to be entered.", "Incorrect VDM Port", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return false;
             }
-            if (VDMXMLSocketPortNumber.Text == string.Empty)
+            if (!IsPortNumber(VDMXMLSocketPortNumber.Text))
             {
                 MessageBox.Show("VDM XML socket port number has to be entered.", "Incorrect VDM Port", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return false;
@@ -1013,9 +1022,11 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
                     {
                         cameraName = CameraNames.SelectedItem.ToString();
                     }
-                    if (string.IsNullOrEmpty(cameraName))
+                    // With no camera picked (the placeholder, or no camera attached), the
+                    // configured camera stays.
+                    if (string.IsNullOrEmpty(cameraName) || cameraName == DefaultCameraListOption)
                     {
-                        cameraName = string.Empty;
+                        cameraName = GetConfigParamValue(VDMServiceConfigFileName, CameraConfigKey);
                     }
 
                     // Each value is written to both the console's and the service's config files,
@@ -1117,12 +1128,13 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
                     _HasConfigurationChanged = false;
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 Cursor.Current = Cursors.Default;
                 // The flag stays set after a failure, so closing still prompts about unsaved
                 // changes.
                 _HasConfigurationChanged = true;
+                MessageBox.Show("The changes could not be saved: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -1234,15 +1246,21 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
         {
             // 17 is the value of WM_QUERYENDSESSION. Windows sends it before logoff or shutdown.
             const int WM_QUERYENDSESSION = 17;
+            // 22 is WM_ENDSESSION; a zero wParam says the session end was cancelled.
+            const int WM_ENDSESSION = 22;
 
             //If the end-of-session query is obtained from Windows Messaging System,            
             //set this flag to true so that the application is allowed to close.
             if(m.Msg==WM_QUERYENDSESSION)
             {
-                // The flag is never reset if the session end is later cancelled, so after that a
-                // normal close exits instead of hiding.
+                // The flag is reset if the session end is later cancelled, so a normal close hides
+                // the utility again.
                 _FormCloseCalledFromMenuExit = true;
 
+            }
+            if (m.Msg == WM_ENDSESSION && m.WParam == IntPtr.Zero)
+            {
+                _FormCloseCalledFromMenuExit = false;
             }
             base.WndProc(ref m);
         }

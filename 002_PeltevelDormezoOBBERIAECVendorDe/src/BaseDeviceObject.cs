@@ -166,7 +166,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                                                     IsRequest = false,
                                                     MessageType = MessageType.Subscription,
                                                     CorrelationID = subscriptionResponse.RequestId,
-                                                    Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(subscriptionResponse))
+                                                    Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(subscriptionResponse))
                                                 };
 
             XmlSocketServer.Send(responseMessage);
@@ -204,7 +204,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 _StartCaptureResponseSent = false;
 
                 // Any exception from StartCapture becomes Failure/NotSuccessful, with no VideoURI
-                // in the response.
+                // in the response, and the flags go back to no capture running.
                 try
                 {
                     StartCapture(startCaptureRequest);
@@ -217,6 +217,8 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 }
                 catch
                 {                    
+                    CaptureStarted = false;
+                    CaptureComplete = true;
                     startCaptureResponse.Return.Value = ReturnValueCode.Failure;
                     startCaptureResponse.Return.FailureReason = FailureReasonCode.NotSuccessful;                    
                 }
@@ -231,7 +233,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                                                     IsRequest = false,
                                                     MessageType = MessageType.StartCapture,
                                                     CorrelationID = startCaptureResponse.RequestId,
-                                                    Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(startCaptureResponse))
+                                                    Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(startCaptureResponse))
                                                 };
 
             XmlSocketServer.Send(responseMessage);
@@ -291,7 +293,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 IsRequest = false,
                 MessageType = MessageType.ForceCapture,
                 CorrelationID = forceCaptureResponse.RequestId,
-                Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(forceCaptureResponse))
+                Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(forceCaptureResponse))
             };
 
             XmlSocketServer.Send(responseMessage);
@@ -351,7 +353,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 IsRequest = false,
                 MessageType = MessageType.StopCapture,
                 CorrelationID = stopCaptureResponse.RequestId,
-                Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(stopCaptureResponse))
+                Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(stopCaptureResponse))
             };
 
             XmlSocketServer.Send(responseMessage);

@@ -99,7 +99,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 IsRequest = true,
                 MessageType = MessageType.CaptureCompleteEventRequestMessage,
                 CorrelationID = captureComplete.RequestId,
-                Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(captureComplete))
+                Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(captureComplete))
             });
         }
 

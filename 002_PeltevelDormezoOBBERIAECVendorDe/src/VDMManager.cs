@@ -225,8 +225,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 IsRequest = true,
                 MessageType = MessageType.Connect
             };
-            // ASCII encoding turns any non-ASCII character in the serialized text into '?'.
-            message.Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(deviceManagerEventRequest));
+            message.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(deviceManagerEventRequest));
 
             try
             {
@@ -275,7 +274,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                     IsRequest = true,
                     MessageType = MessageType.Ping
                 };
-                message.Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(deviceManagerEventRequest));
+                message.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(deviceManagerEventRequest));
 
                 try
                 {
@@ -316,7 +315,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                     IsRequest = true,
                     MessageType = MessageType.DeviceArrival
                 };
-                message.Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(deviceArrival));
+                message.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(deviceArrival));
                 _DMSocketAgent.SendRequest(message);
             }
             catch (SocketAgentException exception)
@@ -336,7 +335,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                     IsRequest = true,
                     MessageType = MessageType.DeviceRemoval
                 };
-                message.Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(deviceRemoval));
+                message.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(deviceRemoval));
                 _DMSocketAgent.SendRequest(message);
             }
             catch (SocketAgentException exception)

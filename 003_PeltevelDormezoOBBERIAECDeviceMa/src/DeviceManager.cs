@@ -167,8 +167,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
             try
             {
                 SocketMessage socketMessage = new SocketMessage() { IsRequest = false, MessageType = MessageType.DM_EVENT_RESPONSE_CONNECT, CorrelationID = connetResponse.RequestId };
-                // Serialized text is sent as ASCII, so non-ASCII characters in names become '?'.
-                socketMessage.Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(connetResponse));
+                socketMessage.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(connetResponse));
                 if (eventRequest.Connect.VDM != null)
                 {
                     TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "DeviceManager.DMSocketServerOnHandshakeEventRequest(): Sending handshake response to VDM:{0} for Request Id:{1}", eventRequest.Connect.VDM.VDMName, eventRequest.RequestId), TraceEventType.Information, LogType.HandshakeResponse);
@@ -217,7 +216,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
             {
                 TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "DeviceManager.DMSocketServerOnPingEventRequest(): Sending ping response to {0} for Request Id:{1}", eventRequest.Ping.VDMName, eventRequest.RequestId), TraceEventType.Information, LogType.PingResponse);
                 SocketMessage socketMessage = new SocketMessage() { IsRequest = false, MessageType = MessageType.DM_EVENT_RESPONSE_PING, CorrelationID = pingResponse.RequestId };
-                socketMessage.Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(pingResponse));
+                socketMessage.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(pingResponse));
                 DMSocketServer.Send(socketMessage, socketState.Socket);
             }
             catch (Exception ex)
@@ -242,7 +241,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
                 response.RequestId = runningDevicesRequest.RequestId;
                 TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "DeviceManager.DMSocketServerOnRunningDevicesRequest(): Sending running devices response for Request Id:{0}", response.RequestId), TraceEventType.Information, LogType.RunningDeviceResponse);
                 SocketMessage socketMessage = new SocketMessage() { IsRequest = false, MessageType = MessageType.CLIENT_COMMAND_RUNNING_DEVICES_RESPONSE, CorrelationID = response.RequestId };
-                socketMessage.Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(response));
+                socketMessage.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(response));
                 DMSocketServer.Send(socketMessage, socketState.Socket);
             }
             catch (Exception ex)
@@ -278,7 +277,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
                 {
                     TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "DeviceManager.DMSocketServerOnDeviceArrivalEventRequest(): Sending {0} device arrival event response for Request Id:{1}", eventRequest.Arrival.Modality.ToString(), eventRequest.RequestId), TraceEventType.Information, LogType.DeviceArrivalResponse);
                     SocketMessage socketMessage = new SocketMessage() { IsRequest = false, MessageType = MessageType.DM_EVENT_RESPONSE_ARRIVAL, CorrelationID = arrivalResponse.RequestId };
-                    socketMessage.Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(arrivalResponse));
+                    socketMessage.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(arrivalResponse));
                     DMSocketServer.Send(socketMessage, socketState.Socket);
                 }
             }
@@ -304,7 +303,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
                     TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "DeviceManager.DMSocketServerOnDeviceArrivalEventRequest(): Sending {0} device arrival event request to client with Request Id:{1}", eventRequest.Arrival.Modality.ToString(), arrivalResponseToClient.RequestId), TraceEventType.Information, LogType.DeviceArrival);
                     // Sent as a request, not a response, since clients did not ask for it.
                     SocketMessage socketMessage = new SocketMessage() { IsRequest = true, MessageType = MessageType.CLIENT_COMMAND_ARRIVAL_REQUEST, CorrelationID = arrivalResponseToClient.RequestId };
-                    socketMessage.Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(arrivalResponseToClient));
+                    socketMessage.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(arrivalResponseToClient));
                     DMSocketServer.SendToAllClients(socketMessage);
                 }
             }
@@ -339,7 +338,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
                 {
                     TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "DeviceManager.DMSocketServerOnDeviceRemovalEventRequest(): Sending device removal event response for Request Id:{0}", eventRequest.RequestId), TraceEventType.Information, LogType.DeviceRemovalResponse);
                     SocketMessage socketMessage = new SocketMessage() { IsRequest = false, MessageType = MessageType.DM_EVENT_RESPONSE_REMOVAL, CorrelationID = arrivalResponse.RequestId };
-                    socketMessage.Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(arrivalResponse));
+                    socketMessage.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(arrivalResponse));
                     DMSocketServer.Send(socketMessage, socketState.Socket);
                 }
             }
@@ -358,7 +357,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
                     // overwritten by a new id; the VDM reply was already sent with the old one.
                     eventRequest.RequestId = Guid.NewGuid().ToString();
                     SocketMessage socketMessage = new SocketMessage() { IsRequest = true, MessageType = MessageType.CLIENT_COMMAND_REMOVAL_REQUEST, CorrelationID = eventRequest.RequestId };
-                    socketMessage.Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(eventRequest));
+                    socketMessage.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(eventRequest));
                     TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "DeviceManager.DMSocketServerOnDeviceRemovalEventRequest(): Sending device removal event request to client with Request Id:{0}", eventRequest.RequestId), TraceEventType.Information, LogType.DeviceRemoval);
                     DMSocketServer.SendToAllClients(socketMessage);
                 }

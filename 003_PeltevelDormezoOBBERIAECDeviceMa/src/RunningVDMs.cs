@@ -1,12 +1,13 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Peltevel.Dormezo.OBBERIA.EC.Messages;
 
 namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
 {
     /// <summary>
-    /// Static registry of connected VDM processes, keyed by VDMName. The list is not locked, so
-    /// callers must not touch it from several threads at once.
+    /// Static registry of connected VDM processes, keyed by VDMName. Every access to the list is
+    /// synchronized, since the DM's message threads and the processes' monitors use it at once.
     /// </summary>
     public sealed class RunningVDMs
     {
@@ -28,6 +29,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
         /// If VDM Process is already exist then destroy the process and add in the list
         /// </summary>
         /// <param name="handshake">Handshake message from VDM Process</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Add(DeviceManagerEventRequestConnectVDM handshake)
         {
             // VDMName is the key; at most one entry per name is kept because a repeat handshake
@@ -61,6 +63,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
         /// Ping request
         /// </summary>        
         /// <param name="pingRequest">Ping request from VDM</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Ping(DeviceManagerEventRequestPing pingRequest)
         {
             // Pings for names that never completed a handshake are ignored.
@@ -75,6 +78,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
         /// Adds the device information in the particular VDM List
         /// </summary>
         /// <param name="arrivalEntity">Device information</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static bool AddDevice(DeviceManagerEventRequestArrival arrivalEntity)
         {
             var vdmProcess = _RunningVDMs.Where(e => e.VDMName == arrivalEntity.VDMName).FirstOrDefault();
@@ -87,6 +91,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
         /// Remove the device from VDM
         /// </summary>
         /// <param name="removalEntity">Device information</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static bool RemoveDevice(DeviceManagerEventRequestRemoval removalEntity)
         {
             // Removal messages are matched by device URI, not by VDM name, so the first VDM
@@ -100,6 +105,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
         /// </summary>
         /// <param name="vdmName">VDM Name</param>
         /// <returns>VDM Process</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static VDMProcess GetVDMProcessByVDMName(string vdmName)
         {
             return _RunningVDMs.Where(v => v.VDMName == vdmName).FirstOrDefault();
@@ -110,6 +116,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
         /// </summary>
         /// <param name="deviceUri">Device URI</param>
         /// <returns>VDM Process</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static VDMProcess GetVDMProcessByDeviceUri(string deviceUri)
         {
             // Linear scan over every device of every VDM; returns null when no VDM holds the URI.
@@ -131,6 +138,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
         /// </summary>
         public static ClientCommandResponse RunningDeviceInfo
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
                 // Builds a new snapshot on each read; with no running VDMs the array is empty, not
@@ -149,6 +157,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
         /// <summary>
         /// Shutdown all VDM process
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void ShutdownAll()
         {
             // Removing entries while this loop runs throws, so a VDM whose shutdown event fires
@@ -163,6 +172,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
         /// Event handler for VDM shutdown
         /// </summary>
         /// <param name="vdmProcess">VDM process which is completed or terminated</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void VDMProcessOnVDMShutdown(VDMProcess vdmProcess)
         {
             // Raised when a VDM process ends; unsubscribing first stops the same instance from

@@ -151,7 +151,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
                             IsRequest = true,
                             MessageType = MessageType.DEVICE_MANAGER_EVENT,
                             CorrelationID = request.RequestId,
-                            Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(request))
+                            Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(request))
                         };
                         DeviceManager.DMSocketServer.SendToAllClients(message);
                         // Spaces out consecutive notices by 100 ms, so shutting down n devices
@@ -169,8 +169,8 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
         }
         public void Destroy()
         {
-            // The monitor loop only notices this after its current sleep ends, so it can wake one
-            // more time.
+            // The monitor loop only notices this after its current sleep ends; it then ends
+            // without telling clients of any removal.
             _CheckIfVDMIsDown = false;
         }
         #endregion End of Public Methods
@@ -205,8 +205,9 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
                     failedChecks = 0;
                 }
                 // On detection, every client is told that each device was removed, then the event
-                // is raised and the loop ends, so this runs at most once per instance.
-                if (isDown)
+                // is raised and the loop ends, so this runs at most once per instance. A process
+                // destroyed during the sleep, replaced by a new handshake, tells nothing.
+                if (isDown && _CheckIfVDMIsDown)
                 {
                     TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "VDMProcess.CheckIfVDMIsDown(): Current DateTime - {0}, Last Ping Time - {1}, No of Failed Checks - {2}, Wait Delay - {3}, Total time difference - {4}", currentDateTime.ToString(), this.LastPingTime.ToString(), failedChecks.ToString(), WaitDelay.ToString(), timeDiff.TotalMilliseconds.ToString()), TraceEventType.Error, LogType.DeviceManager);
                     lock (this._LockObject)
@@ -225,7 +226,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
                                     IsRequest = true,
                                     MessageType = MessageType.DEVICE_MANAGER_EVENT,
                                     CorrelationID = request.RequestId,
-                                    Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(request))
+                                    Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(request))
                                 };
                                 DeviceManager.DMSocketServer.SendToAllClients(message);
                                 Thread.Sleep(100);

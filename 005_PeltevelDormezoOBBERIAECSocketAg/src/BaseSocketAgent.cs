@@ -103,6 +103,11 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 					// caught here.
 					_RemoteEndpoint = GetRemoteEndpoint(_ServerName, _PortNumber);
 					
+					// The socket of the dropped connection is closed before it is replaced.
+					if (_Socket != null)
+					{
+						_Socket.Close();
+					}
 					_Socket = new Socket(_RemoteEndpoint.AddressFamily,
 						SocketType.Stream, ProtocolType.Tcp);
 					_Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, _BufferSize);
@@ -208,14 +213,16 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 							// again at the bottom.
 							CorrelationIDDictionary.Add(message.CorrelationID, message.MessageType);
 						}
-						IAsyncResult result = _Socket.BeginSend(message.Message, 0,
+						ManualResetEvent sendDone = new ManualResetEvent(false);
+						_Socket.BeginSend(message.Message, 0,
 							message.Message.Length, SocketFlags.None,
-							new AsyncCallback(SendCallback), state);
+							ar => { SendCallback(ar); sendDone.Set(); }, state);
 
-						// Blocks until the send completes, which makes SendRequest synchronous for
-						// the caller. The state is disposed when the using block ends.
-						result.AsyncWaitHandle.WaitOne();
-						result.AsyncWaitHandle.Close();
+						// Blocks until the send and its callback complete, which makes SendRequest
+						// synchronous for the caller and lets it see the callback's error flag. The
+						// state is disposed when the using block ends.
+						sendDone.WaitOne();
+						sendDone.Close();
 						// SNKPerf messages are not logged on success.
 						if (message.MessageType != MessageType.SNKPerf)
 						{
@@ -240,6 +247,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 					}
 					catch(Exception ex)
 					{
+						state.IsSendException = true;
 						TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, this.GetType().Name + ".SendRequest(): Exception in sending message to socket server {0}:{1} - {2}", _ServerName, _PortNumber, ex.Message + Environment.NewLine + ex.StackTrace), TraceEventType.Error, LogType.SocketSend);
 					}
 				}
@@ -286,6 +294,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 			}
             catch (Exception ex)
             {
+                state.IsSendException = true;
                 TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, this.GetType().Name + ".SendCallback(): Exception in sending to server {0}:{1} - {2}", _ServerName, _PortNumber, ex.Message + Environment.NewLine + ex.StackTrace), TraceEventType.Error, LogType.SocketSend);
             }
 		}
@@ -372,7 +381,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 			catch (Exception ex)
 			{
 				// This case does not set IsReadException, so there is no retry and no throw.
-				TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, this.GetType().Name + ".ReceiveData(): Exception in receiving data from server - {0}", ex.Message + Environment.NewLine + ex.StackTrace), TraceEventType.Error, LogType.SocketSend);
+				TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, this.GetType().Name + ".ReceiveData(): Exception in receiving data from server - {0}", ex.Message + Environment.NewLine + ex.StackTrace), TraceEventType.Error, LogType.SocketRead);
 			}
 			// Tries BeginReceive once more while the socket is still connected. Otherwise it
 			// throws a Receive exception to the caller of Connect.
@@ -446,7 +455,8 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 				}
 				catch (SocketException ex)
 				{
-					TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, this.GetType().Name + ".IdentifyPortAndConnect(): Exception in trying to connect to socket server on {0}:{1} - {2}", _ServerName, _PortNumber, ex.Message + Environment.NewLine + ex.StackTrace), TraceEventType.Error, LogType.SocketConnect);
+					_Socket.Close();
+					TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, this.GetType().Name + ".IdentifyPortAndConnect(): Exception in trying to connect to socket server on {0}:{1} - {2}", _ServerName, _PortNumbers[i], ex.Message + Environment.NewLine + ex.StackTrace), TraceEventType.Error, LogType.SocketConnect);
 					// Only a refused connection moves on to the next port. A refusal on the last
 					// port, or any other socket error, is rethrown to Connect.
 					if (ex.SocketErrorCode == SocketError.ConnectionRefused)

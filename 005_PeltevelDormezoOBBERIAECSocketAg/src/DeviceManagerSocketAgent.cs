@@ -164,9 +164,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
             // so one bad message does not stop the receive loop.
             try
             {
-                // ASCII decoding turns any byte above 127 into '?', so non-ASCII content in a
-                // message does not survive into the parsed object or the log.
-                xmlMessage = Encoding.ASCII.GetString(messageBytes);
+                xmlMessage = Encoding.UTF8.GetString(messageBytes);
 
                 // The message type is read from the XML itself and picks the class used to
                 // deserialize it. A type not listed below goes to the default branch.

@@ -62,9 +62,10 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
             try
             {
                 BERResponse berResponse = new BERResponse();
-                // The boolean result of Deserialize is not checked here. Correlation, logging and
-                // the event go ahead whatever it returns.
-                berResponse.Deserialize(messageBytes);
+                // If Deserialize reports failure, the message is dropped without correlating,
+                // logging or raising the event.
+                if (false == berResponse.Deserialize(messageBytes))
+                    return;
 
                 // The request id is correlated before the event is raised.
                 CorrelationIDDictionary.Correlate(berResponse.RequestId);

@@ -143,8 +143,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 
             try
             {
-                // ASCII decoding replaces any byte above 127 with '?'.
-                xmlMessage = Encoding.ASCII.GetString(messageBytes);
+                xmlMessage = Encoding.UTF8.GetString(messageBytes);
 
                 // The type read from the XML selects both the target class and the event to raise.
                 MessageType messageType = MessageUtility.GetXmlMessageType(xmlMessage);

@@ -58,6 +58,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManagerService
                     // Install or Uninstall waits until net.exe exits; its exit code is not read.
                     sp.WaitForExit();
                 }
+                sp.Dispose();
             }
         }
 
@@ -75,6 +76,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManagerService
                 {
                     sp.WaitForExit();
                 }
+                sp.Dispose();
             }
         }
 

@@ -133,14 +133,15 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                 // the loopback address for conections.
                 try
                 {
-                    // Each failed attempt leaves its new socket unclosed and the next pass creates
-                    // another, so Listener always refers to the last one created.
+                    // A failed attempt closes its socket and the next pass creates another, so
+                    // Listener always refers to the last one created.
                     localListener.Bind(localEndPoint);
                     // This socket is all set to connect, we found the PortNo Free.
                     break;
                 }
                 catch (SocketException socketEx)
                 {
+                    localListener.Close();
                     // Only "address in use" is retried; any other bind error leaves Start at once.
                     if(socketEx.SocketErrorCode == SocketError.AddressAlreadyInUse)
                     {
@@ -357,8 +358,8 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
 
             // Get the socket
             Socket sessionSocket = socketState.Socket;
-            // A zero read means the client closed its side; no new receive is posted, so that
-            // session ends quietly.
+            // A zero read means the client closed its side; no new receive is posted, and the
+            // session's socket is closed.
             int numBytesRead = 0;
 
             try
@@ -368,9 +369,10 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             }
             catch (Exception ex)
             {
-                // A failed EndReceive drops this session without another receive; the listener
+                // A failed EndReceive closes this session without another receive; the listener
                 // keeps accepting.
                 TraceLogger.Log(string.Format("BaseSocketServer.ReadCallBack(): Error while reading message on port:{0}, Exception:{1}, {2}", _PortNumber, ex.Message, ex.StackTrace), TraceEventType.Verbose, LogType.SocketRead);
+                sessionSocket.Close();
                 return;
             }
             
@@ -385,13 +387,20 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                     // Queue the request for processing, with the connection it came on
                     ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessMessage), new object[] { requestBytes, socketState });
                 }
-                // Failures here are ignored, which ends reading for that socket without logging.
+                // A failure here ends reading for that socket without logging, and closes it.
                 try
                 {
                     // Continue listening on the socket...
                     sessionSocket.BeginReceive(socketState.Buffer, 0, BufferSize, 0, ReadCallBack, socketState);
                 }
-                catch { }
+                catch
+                {
+                    sessionSocket.Close();
+                }
+            }
+            else
+            {
+                sessionSocket.Close();
             }
 
         }
@@ -457,8 +466,8 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
         // pass it, so we do so here, and log the error.
         private void ProcessMessage(object state)
         {
-            // The exception is logged and then rethrown from a thread-pool thread, which ends the
-            // process under .NET rules for unhandled exceptions.
+            // The exception is logged and not rethrown: on a thread-pool thread it would be
+            // unhandled and end the process.
             try
             {
                 object[] request = (object[])state;
@@ -467,7 +476,6 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             catch (Exception ex)
             {
                 TraceLogger.Log("ProcessMessage failed with: " + ex.StackTrace.ToString(), TraceEventType.Error, LogType.SocketProcessMessage);
-                throw ex;
             }
         }
     }

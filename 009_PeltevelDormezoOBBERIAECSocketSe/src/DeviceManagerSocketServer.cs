@@ -71,8 +71,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             // not on every message.
             try
             {               
-                // Decoded as ASCII, so any byte above 127 becomes '?' before parsing.
-                message = System.Text.Encoding.ASCII.GetString(messageBytes);
+                message = System.Text.Encoding.UTF8.GetString(messageBytes);
                 MessageType messageType = MessageUtility.GetXmlMessageType(message);
 
                 switch (messageType)

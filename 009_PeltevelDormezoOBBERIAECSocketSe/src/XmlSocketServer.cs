@@ -46,9 +46,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                 //Add the worker socket to the collection
                 WorkerSockets.Add(_WorkerSocket, "Client");
 
-                // Decoded as ASCII, so any byte above 127 becomes '?' before the type check and
-                // deserialization.
-                message = System.Text.Encoding.ASCII.GetString(messageBytes);
+                message = System.Text.Encoding.UTF8.GetString(messageBytes);
 
                 MessageType messageType = MessageUtility.GetXmlMessageType(message);
 

@@ -18,7 +18,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Messages
         public MessageType MessageType { get; set; }
 
         /// <summary>
-        /// Encoded message: ASCII XML or a BER record.
+        /// Encoded message: UTF-8 XML or a BER record.
         /// </summary>
         public byte[] Message { get; set; }
     }

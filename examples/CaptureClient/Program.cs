@@ -73,7 +73,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Examples
                     {
                         CorrelationID = complete.RequestId,
                         MessageType = MessageType.GetCaptureCompleteResponse,
-                        Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(new DeviceEventResponse { RequestId = complete.RequestId, Return = new DeviceEventResponseReturn() }))
+                        Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(new DeviceEventResponse { RequestId = complete.RequestId, Return = new DeviceEventResponseReturn() }))
                     });
                 }
 
@@ -102,7 +102,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Examples
                 CorrelationID = requestId,
                 IsRequest = true,
                 MessageType = messageType,
-                Message = berRequest != null ? berRequest.Serialize() : Encoding.ASCII.GetBytes(MessageSerializer.Serialize(request))
+                Message = berRequest != null ? berRequest.Serialize() : Encoding.UTF8.GetBytes(MessageSerializer.Serialize(request))
             });
         }
 

@@ -4,6 +4,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Sockets.Common.Readers
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Globalization;
+    using System.Linq;
     using System.Text;
     using Peltevel.Dormezo.OBBERIA.EC.Messages;
     using Peltevel.Dormezo.OBBERIA.EC.Utilities;
@@ -23,13 +24,12 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Sockets.Common.Readers
         {
             List<byte[]> ret = new List<byte[]>();
 
-            // The text of this read is decoded as ASCII after any incomplete text kept from the
-            // reads before, so a message split across reads is joined here.
-            string data = string.Empty;
-            foreach (byte[] chunk in state.TotalDataBuffer)
-                data += Encoding.ASCII.GetString(chunk);
+            // The bytes of this read are decoded as UTF-8 after any incomplete bytes kept from the
+            // reads before, so a message split across reads, even inside a character, is joined.
+            byte[] bytes = state.TotalDataBuffer.SelectMany(chunk => chunk).Concat(state.Buffer.Take(bytesRead)).ToArray();
             state.TotalDataBuffer.Clear();
-            data += Encoding.ASCII.GetString(state.Buffer, 0, bytesRead);
+            string data = Encoding.UTF8.GetString(bytes);
+            int consumed = 0;
 
             // Keep in memory that we are reading data till we get xml terminator
             while (data != null && data.Length > 0)
@@ -41,12 +41,12 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Sockets.Common.Readers
                 // Check if anywhere xml terminator is existing. We do not require exact match
                 int terminatorLoc = data.IndexOf(xmlTerminator, StringComparison.CurrentCultureIgnoreCase);
 
-                // The incomplete trailing text is kept in state for the next read; the messages
-                // already found before it are returned.
+                // The bytes of the incomplete trailing text are kept in state for the next read; the
+                // messages already found before it are returned.
                 if (terminatorLoc == -1)
                 {
                     // there are no data remaining, so break and wait to get more data
-                    state.TotalDataBuffer.Add(Encoding.ASCII.GetBytes(data));
+                    state.TotalDataBuffer.Add(bytes.Skip(consumed).ToArray());
                     return ret;
                 }
 
@@ -54,7 +54,9 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Sockets.Common.Readers
                 // characters.
                 int newDataPosition = terminatorLoc + xmlTerminator.Length;
                 string returnStr = data.Substring(0, newDataPosition);
-                ret.Add(Encoding.ASCII.GetBytes(returnStr));
+                byte[] message = Encoding.UTF8.GetBytes(returnStr);
+                ret.Add(message);
+                consumed += message.Length;
 
                 if (data.Length > newDataPosition)
                 {
