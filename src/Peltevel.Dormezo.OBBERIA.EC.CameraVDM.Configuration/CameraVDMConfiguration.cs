@@ -644,7 +644,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
             {
                 if (int.TryParse(vdmSampleSocketPort, out samplePort))
                 {
-                    if (Convert.ToInt32(vdmSampleSocketPort) >= 0)
+                    if (samplePort >= 0)
                     {
                         VDMSampleSocketPortNumber.Text = vdmSampleSocketPort;
                     }
@@ -667,7 +667,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
             {
                 if (int.TryParse(vdmVideoSocketPort, out videoPort))
                 {
-                    if (Convert.ToInt32(vdmVideoSocketPort) >= 0)
+                    if (videoPort >= 0)
                     {
                         VDMVideoSocketPortNumber.Text = vdmVideoSocketPort;
                     }
@@ -690,7 +690,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
             {
                 if (int.TryParse(vdmXMLSocketPort, out xmlPort))
                 {
-                    if (Convert.ToInt32(vdmXMLSocketPort) >= 0)
+                    if (xmlPort >= 0)
                     {
                         VDMXMLSocketPortNumber.Text = vdmXMLSocketPort;
                     }
@@ -715,7 +715,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
                 int port;
                 if (int.TryParse(socketPort, out port))
                 {
-                    if (Convert.ToInt32(socketPort) >= 0)
+                    if (port >= 0)
                     {
                         DMSocketPortNumber.Text = socketPort;
                     }
@@ -880,7 +880,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
             }
             IPAddress address;
             // An empty DM address is allowed and is saved as an empty string.
-            if ((DMIPAddressNumber.Text.ToString() != string.Empty) && (!IPAddress.TryParse(DMIPAddressNumber.Text.ToString(), out address)))
+            if ((DMIPAddressNumber.Text != string.Empty) && (!IPAddress.TryParse(DMIPAddressNumber.Text, out address)))
             {
                 MessageBox.Show("DM IP Address has to be entered in the correct format.", "Incorrect DM IP Address", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return false;
@@ -1038,9 +1038,9 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
                     string socketPort = string.Empty;
                     if (!IsDefaultDMSocketPort.Checked)
                     {
-                        if (!String.IsNullOrEmpty(DMSocketPortNumber.Text.ToString()))
+                        if (!String.IsNullOrEmpty(DMSocketPortNumber.Text))
                         {
-                            socketPort = DMSocketPortNumber.Text.ToString();
+                            socketPort = DMSocketPortNumber.Text;
                         }
                     }
 
@@ -1053,7 +1053,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
                     string dmIPAddress = string.Empty;
                     if (!String.IsNullOrEmpty(DMIPAddressNumber.Text))
                     {
-                        dmIPAddress = DMIPAddressNumber.Text.ToString();
+                        dmIPAddress = DMIPAddressNumber.Text;
                     }
                     
                     SaveConfigParamValue(VDMConsoleConfigFileName, DMIPAddressConfigKey, dmIPAddress);
@@ -1076,9 +1076,9 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
 
                     /*Save VDM XML Socket Port number*/
                     string xmlSocketPort = string.Empty;
-                    if (!String.IsNullOrEmpty(VDMXMLSocketPortNumber.Text.ToString()))
+                    if (!String.IsNullOrEmpty(VDMXMLSocketPortNumber.Text))
                     {
-                        xmlSocketPort = VDMXMLSocketPortNumber.Text.ToString();
+                        xmlSocketPort = VDMXMLSocketPortNumber.Text;
                     }
                     
 
@@ -1087,9 +1087,9 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
 
                     /*Save VDM Video Socket Port number*/
                     string videoSocketPort = string.Empty;
-                    if (!String.IsNullOrEmpty(VDMVideoSocketPortNumber.Text.ToString()))
+                    if (!String.IsNullOrEmpty(VDMVideoSocketPortNumber.Text))
                     {
-                        videoSocketPort = VDMVideoSocketPortNumber.Text.ToString();
+                        videoSocketPort = VDMVideoSocketPortNumber.Text;
                     }
 
 
@@ -1098,9 +1098,9 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
 
                     /*Save VDM Sample Socket Port number*/
                     string sampleSocketPort = string.Empty;
-                    if (!String.IsNullOrEmpty(VDMSampleSocketPortNumber.Text.ToString()))
+                    if (!String.IsNullOrEmpty(VDMSampleSocketPortNumber.Text))
                     {
-                        sampleSocketPort = VDMSampleSocketPortNumber.Text.ToString();
+                        sampleSocketPort = VDMSampleSocketPortNumber.Text;
                     }
 
 

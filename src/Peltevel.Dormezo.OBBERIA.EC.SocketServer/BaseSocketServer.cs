@@ -475,7 +475,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             }
             catch (Exception ex)
             {
-                TraceLogger.Log("ProcessMessage failed with: " + ex.StackTrace.ToString(), TraceEventType.Error, LogType.SocketProcessMessage);
+                TraceLogger.Log("ProcessMessage failed with: " + ex.StackTrace, TraceEventType.Error, LogType.SocketProcessMessage);
             }
         }
     }

@@ -81,7 +81,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                 // returned.
                 for (int counter = 0; counter < _Sockets.Count; counter++)
                 {
-                    WorkerSocket currentWorkerSocket = _Sockets[counter] as WorkerSocket;
+                    WorkerSocket currentWorkerSocket = _Sockets[counter];
                     if (currentWorkerSocket != null &&
                         currentWorkerSocket.ProgramName == programName)
                     {
@@ -108,7 +108,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             {
                 for (int counter = 0; counter < _Sockets.Count; counter++)
                 {
-                    WorkerSocket currentWorkerSocket = _Sockets[counter] as WorkerSocket;
+                    WorkerSocket currentWorkerSocket = _Sockets[counter];
                     if (currentWorkerSocket != null &&
                         currentWorkerSocket.IsVDM == false)
                     {
@@ -131,7 +131,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             {
                 for (int counter = 0; counter < _Sockets.Count; counter++)
                 {
-                    WorkerSocket currentWorkerSocket = _Sockets[counter] as WorkerSocket;
+                    WorkerSocket currentWorkerSocket = _Sockets[counter];
                     // This is true only when at least one VDM entry has the name; a non-VDM entry
                     // with the same name does not count.
                     if (currentWorkerSocket != null &&
@@ -157,7 +157,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
             {
                 for (int counter = 0; counter < _Sockets.Count; counter++)
                 {
-                    WorkerSocket workerSocket = _Sockets[counter] as WorkerSocket;
+                    WorkerSocket workerSocket = _Sockets[counter];
                     try
                     {
                         if (workerSocket != null &&
@@ -222,7 +222,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                 {
                     for (int counter = 0; counter < _Sockets.Count; counter++)
                     {
-                        WorkerSocket workerSocket = _Sockets[counter] as WorkerSocket;
+                        WorkerSocket workerSocket = _Sockets[counter];
 
                         // An entry qualifies when its socket is null, which is how ShutdownAll
                         // marks finished entries, or when it reports that it is no longer
