@@ -118,8 +118,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
                 {
                     foreach (DeviceManagerEventRequestArrival arrival in this.RunningDevices)
                     {
-                        var temp = MessageUtility.ConvertToClientCommandResponse(arrival);
-                        yield return temp;
+                        yield return MessageUtility.ConvertToClientCommandResponse(arrival);
                     }
                 }
             }

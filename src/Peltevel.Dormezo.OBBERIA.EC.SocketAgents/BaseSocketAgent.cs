@@ -423,9 +423,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 		{
 			// serverName must be a literal IP address; IPAddress.Parse does not resolve host
 			// names.
-			IPAddress ipAddress = IPAddress.Parse(serverName);
-			IPEndPoint remoteEndpoint = new IPEndPoint(ipAddress, portNo);
-			return remoteEndpoint;
+			return new IPEndPoint(IPAddress.Parse(serverName), portNo);
 		}
 
 		/// <summary>

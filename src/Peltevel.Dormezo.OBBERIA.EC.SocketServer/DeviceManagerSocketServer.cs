@@ -46,9 +46,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
         /// </summary>
         public void Send(SocketMessage message, string programName)
         {
-            Socket workerSocket = WorkerSocketCollection.GetSocket(programName);
-
-            Send(message, workerSocket);
+            Send(message, WorkerSocketCollection.GetSocket(programName));
         }
 
         /// <summary>

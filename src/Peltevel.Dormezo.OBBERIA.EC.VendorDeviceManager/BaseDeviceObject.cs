@@ -131,9 +131,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
 
         private void XmlSocketServerOnSubscriptionRequest(DeviceCommandRequest subscriptionRequest)
         {
-            var currentCulture = CultureInfo.CurrentCulture;
-            var format = GetType().Name + ".XmlSocketServerOnSubscriptionRequest(): Received subscription request with Request Id:{0}";
-            TraceLogger.Log(string.Format(currentCulture, format, subscriptionRequest.RequestId), TraceEventType.Information, LogType.SubscriptionRequest);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".XmlSocketServerOnSubscriptionRequest(): Received subscription request with Request Id:{0}", subscriptionRequest.RequestId), TraceEventType.Information, LogType.SubscriptionRequest);
 
             var subscriptionResponse = new DeviceCommandResponse
             {
@@ -157,9 +155,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 subscriptionResponse.Return.FailureReason = FailureReasonCode.NotSuccessful;                
             }
 
-            currentCulture = CultureInfo.CurrentCulture;
-            format = GetType().Name + ".XmlSocketServerOnSubscriptionRequest(): Sending subscription response for Request Id:{0}";
-            TraceLogger.Log(string.Format(currentCulture, format, subscriptionRequest.RequestId), TraceEventType.Information, LogType.SubscriptionResponse);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".XmlSocketServerOnSubscriptionRequest(): Sending subscription response for Request Id:{0}", subscriptionRequest.RequestId), TraceEventType.Information, LogType.SubscriptionResponse);
 
             SocketMessage responseMessage = new SocketMessage
                                                 {
@@ -174,9 +170,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
 
         private void XmlSocketServerOnStartCaptureRequest(DeviceCommandRequest startCaptureRequest)
         {
-            var currentCulture = CultureInfo.CurrentCulture;
-            var format = GetType().Name + ".XmlSocketServerOnStartCaptureRequest(): Received start capture request with Request Id:{0}";
-            TraceLogger.Log(string.Format(currentCulture, format, startCaptureRequest.RequestId), TraceEventType.Information, LogType.StartCaptureRequest);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".XmlSocketServerOnStartCaptureRequest(): Received start capture request with Request Id:{0}", startCaptureRequest.RequestId), TraceEventType.Information, LogType.StartCaptureRequest);
 
             var startCaptureResponse = new DeviceCommandResponse
             {
@@ -224,9 +218,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 }
             }
 
-            currentCulture = CultureInfo.CurrentCulture;
-            format = GetType().Name + ".XmlSocketServerOnStartCaptureRequest(): Sending start capture response for Request Id:{0}";
-            TraceLogger.Log(string.Format(currentCulture, format, startCaptureRequest.RequestId), TraceEventType.Information, LogType.StartCaptureResponse);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".XmlSocketServerOnStartCaptureRequest(): Sending start capture response for Request Id:{0}", startCaptureRequest.RequestId), TraceEventType.Information, LogType.StartCaptureResponse);
 
             SocketMessage responseMessage = new SocketMessage
                                                 {
@@ -244,9 +236,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
 
         private void XmlSocketServerOnForceCaptureRequest(DeviceCommandRequest forceCaptureRequest)
         {
-            var currentCulture = CultureInfo.CurrentCulture;
-            var format = GetType().Name + ".XmlSocketServerOnForceCaptureRequest(): Received force capture request with Request Id:{0}";
-            TraceLogger.Log(string.Format(currentCulture, format, forceCaptureRequest.RequestId), TraceEventType.Information, LogType.ForceCaptureRequest);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".XmlSocketServerOnForceCaptureRequest(): Received force capture request with Request Id:{0}", forceCaptureRequest.RequestId), TraceEventType.Information, LogType.ForceCaptureRequest);
 
             DeviceCommandResponse forceCaptureResponse = new DeviceCommandResponse();
             forceCaptureResponse.RequestId = forceCaptureRequest.RequestId;
@@ -284,9 +274,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 }
             }
 
-            currentCulture = CultureInfo.CurrentCulture;
-            format = GetType().Name + ".XmlSocketServerOnForceCaptureRequest(): Sending force capture response for Request Id:{0}";
-            TraceLogger.Log(string.Format(currentCulture, format, forceCaptureRequest.RequestId), TraceEventType.Information, LogType.ForceCaptureResponse);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".XmlSocketServerOnForceCaptureRequest(): Sending force capture response for Request Id:{0}", forceCaptureRequest.RequestId), TraceEventType.Information, LogType.ForceCaptureResponse);
 
             SocketMessage responseMessage = new SocketMessage
             {
@@ -301,9 +289,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
 
         private void XmlSocketServerOnStopCaptureRequest(DeviceCommandRequest stopCaptureRequest)
         {
-            var currentCulture = CultureInfo.CurrentCulture;
-            var format = GetType().Name + ".XmlSocketServerOnStopCaptureRequest(): Received stop capture request with Request Id:{0}";
-            TraceLogger.Log(string.Format(currentCulture, format, stopCaptureRequest.RequestId), TraceEventType.Information, LogType.StopCaptureRequest);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".XmlSocketServerOnStopCaptureRequest(): Received stop capture request with Request Id:{0}", stopCaptureRequest.RequestId), TraceEventType.Information, LogType.StopCaptureRequest);
 
             DeviceCommandResponse stopCaptureResponse = new DeviceCommandResponse();
             stopCaptureResponse.RequestId = stopCaptureRequest.RequestId;
@@ -344,9 +330,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 }
             }
 
-            currentCulture = CultureInfo.CurrentCulture;
-            format = GetType().Name + ".XmlSocketServerOnStopCaptureRequest(): Sending stop capture response for Request Id:{0}";
-            TraceLogger.Log(string.Format(currentCulture, format, stopCaptureRequest.RequestId), TraceEventType.Information, LogType.StopCaptureResponse);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".XmlSocketServerOnStopCaptureRequest(): Sending stop capture response for Request Id:{0}", stopCaptureRequest.RequestId), TraceEventType.Information, LogType.StopCaptureResponse);
 
             SocketMessage responseMessage = new SocketMessage
             {
@@ -365,9 +349,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
 
         private void XmlSocketServerOnCaptureCompleteResponse(DeviceEventResponse eventResponse)
         {
-            var currentCulture = CultureInfo.CurrentCulture;
-            var format = GetType().Name + ".XmlSocketServerOnCaptureCompleteResponse(): Received capture complete response with Request Id:{0}";
-            TraceLogger.Log(string.Format(currentCulture, format, eventResponse.RequestId), TraceEventType.Information, LogType.CaptureCompleteResponse);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".XmlSocketServerOnCaptureCompleteResponse(): Received capture complete response with Request Id:{0}", eventResponse.RequestId), TraceEventType.Information, LogType.CaptureCompleteResponse);
             // Drops the buffered frame once the client confirms capture completion.
             SetCurrentFrame(new byte[0]);
         } 
@@ -384,9 +366,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
 
         private void SampleSocketServerOnSampleRequest(BERRequest getSampleRequest)
         {
-            var currentCulture = CultureInfo.CurrentCulture;
-            var format = GetType().Name + ".SampleSocketServerOnSampleRequest(): Received Get Sample request with Request Id:{0}";
-            TraceLogger.Log(string.Format(currentCulture, format, getSampleRequest.RequestId), TraceEventType.Information, LogType.SampleRequest);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".SampleSocketServerOnSampleRequest(): Received Get Sample request with Request Id:{0}", getSampleRequest.RequestId), TraceEventType.Information, LogType.SampleRequest);
 
             GetSample(getSampleRequest);
             // Runs after GetSample, so the plugin's GetSample must send the sample before
@@ -484,9 +464,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                     // Sample requests are sent as CaptureResponse, and only they are logged here,
                     // because frame responses are frequent.
                     responseMessage.MessageType = MessageType.CaptureResponse;
-                    var currentCulture = CultureInfo.CurrentCulture;
-                    var format = GetType().Name + ".SendVideoFrame(): Sending Get Sample response for Request Id:{0}";
-                    TraceLogger.Log(string.Format(currentCulture, format, request.RequestId), TraceEventType.Information, LogType.SampleResponse);
+                    TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".SendVideoFrame(): Sending Get Sample response for Request Id:{0}", request.RequestId), TraceEventType.Information, LogType.SampleResponse);
                 }
 
                 responseMessage.Message = frameResponse.Serialize();
@@ -517,9 +495,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
 
             XmlSocketServer.Start();
 
-            var currentCulture = CultureInfo.CurrentCulture;
-            var format = GetType().Name + ".StartXmlSocket(): Started XML socket server on port {0}";
-            TraceLogger.Log(string.Format(currentCulture, format, XmlSocketServerPort), TraceEventType.Information, LogType.VDM);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".StartXmlSocket(): Started XML socket server on port {0}", XmlSocketServerPort), TraceEventType.Information, LogType.VDM);
         }
 
         protected void StartVideoSocket(Object state)
@@ -528,9 +504,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             VideoSocketServer.OnSocketServerStarted += new SocketServerStartedHandler(VideoSocketServerOnSocketServerStarted);            
             VideoSocketServer.OnFrameRequest += new FrameRequestHandler(VideoSocketServerOnFrameRequest);
             VideoSocketServer.Start();
-            var currentCulture = CultureInfo.CurrentCulture;
-            var format = GetType().Name + ".StartVideoSocket(): Started video socket server on port {0}";
-            TraceLogger.Log(string.Format(currentCulture, format, VideoSocketServerPort), TraceEventType.Information, LogType.VDM);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".StartVideoSocket(): Started video socket server on port {0}", VideoSocketServerPort), TraceEventType.Information, LogType.VDM);
         }
 
         protected void StartSampleSocket(Object state)
@@ -539,9 +513,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             SampleSocketServer.OnSocketServerStarted += new SocketServerStartedHandler(SampleSocketServerOnSocketServerStarted);
             SampleSocketServer.OnSampleRequest += new SampleRequestHandler(SampleSocketServerOnSampleRequest);
             SampleSocketServer.Start();
-            var currentCulture = CultureInfo.CurrentCulture;
-            var format = GetType().Name + ".StartSampleSocket(): Started sample socket server on port {0}";
-            TraceLogger.Log(string.Format(currentCulture, format, SampleSocketServerPort), TraceEventType.Information, LogType.VDM);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, GetType().Name + ".StartSampleSocket(): Started sample socket server on port {0}", SampleSocketServerPort), TraceEventType.Information, LogType.VDM);
         }
 
         private void XmlSocketServerOnSocketServerStarted()
@@ -580,9 +552,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 // Cleared so a repeated shutdown skips this block.
                 XmlSocketServer = null;
 
-                var currentCulture = CultureInfo.CurrentCulture;
-                var format = GetType().Name + ".ShutdownXmlSocket(): Xml socket server has been shutdown";
-                TraceLogger.Log(string.Format(currentCulture, format), TraceEventType.Information, LogType.Error);
+                TraceLogger.Log(GetType().Name + ".ShutdownXmlSocket(): Xml socket server has been shutdown", TraceEventType.Information, LogType.Error);
             }
         }
 
@@ -602,9 +572,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 // Cleared so a repeated shutdown skips this block.
                 VideoSocketServer = null;
 
-                var currentCulture = CultureInfo.CurrentCulture;
-                var format = GetType().Name + ".ShutdownVideoSocket(): Video socket server has been shutdown";
-                TraceLogger.Log(string.Format(currentCulture, format), TraceEventType.Information, LogType.Error);
+                TraceLogger.Log(GetType().Name + ".ShutdownVideoSocket(): Video socket server has been shutdown", TraceEventType.Information, LogType.Error);
             }
         }
 
@@ -624,9 +592,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 // Cleared so a repeated shutdown skips this block.
                 SampleSocketServer = null;
 
-                var currentCulture = CultureInfo.CurrentCulture;
-                var format = GetType().Name + ".ShutdownSampleSocket(): Sample socket server has been shutdown";
-                TraceLogger.Log(string.Format(currentCulture, format), TraceEventType.Information, LogType.Error);
+                TraceLogger.Log(GetType().Name + ".ShutdownSampleSocket(): Sample socket server has been shutdown", TraceEventType.Information, LogType.Error);
             }
         }
         #endregion
