@@ -806,7 +806,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
             return ConfigurationManager.OpenExeConfiguration(codeBase);
         }
 
-        private void SaveConfigParamValue(string fileName, string keyValue, string cameraName)
+        private void SaveConfigParamValue(string fileName, string key, string value)
         {
             System.Configuration.Configuration config = null;
             try
@@ -815,13 +815,13 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
 
                 // An existing key is overwritten, and a missing key is added. An empty value is
                 // stored as an empty string rather than removing the key.
-                if (config.AppSettings.Settings[keyValue] != null)
+                if (config.AppSettings.Settings[key] != null)
                 {
-                    config.AppSettings.Settings[keyValue].Value = cameraName;
+                    config.AppSettings.Settings[key].Value = value;
                 }
                 else
                 {
-                    KeyValueConfigurationElement element = new KeyValueConfigurationElement(keyValue, cameraName);
+                    KeyValueConfigurationElement element = new KeyValueConfigurationElement(key, value);
                     config.AppSettings.Settings.Add(element);
                 }
                 // Any exception, such as no write access to the directory, goes to the caller,
@@ -838,15 +838,15 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
         /// Returns an empty string for a missing key and for any read failure alike. Callers cannot
         /// tell the two apart.
         /// </summary>
-        private string GetConfigParamValue(string fileName, string keyValue)
+        private string GetConfigParamValue(string fileName, string key)
         {
             System.Configuration.Configuration config = null;
             try
             {
                 config = GetConfigForFileName(fileName);
 
-                if (config != null && config.AppSettings.Settings[keyValue] != null)
-                    return config.AppSettings.Settings[keyValue].Value;
+                if (config != null && config.AppSettings.Settings[key] != null)
+                    return config.AppSettings.Settings[key].Value;
                 else
                     return string.Empty;
 
@@ -932,10 +932,10 @@ namespace Peltevel.Dormezo.OBBERIA.EC.CameraVDM.Configuration
                 // This name is used when App.config has no VDMName setting or it is empty.
                 _VDMName = @"SOLLATRO Camera Vendor Device Manager";
 
-                string VDMName = System.Configuration.ConfigurationManager.AppSettings["VDMName"];
-                if (!string.IsNullOrEmpty(VDMName))
+                string vdmName = System.Configuration.ConfigurationManager.AppSettings["VDMName"];
+                if (!string.IsNullOrEmpty(vdmName))
                 {
-                    _VDMName = VDMName;
+                    _VDMName = vdmName;
                 }
             }
             catch

@@ -149,25 +149,25 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
             }
             
             // Return response for connect request
-            var connetResponse = new DeviceManagerEventResponse();
+            var connectResponse = new DeviceManagerEventResponse();
             // The response echoes the request id so the sender can correlate it.
-            connetResponse.RequestId = eventRequest.RequestId;
-            connetResponse.Return = new DeviceManagerEventResponseReturn();
-            connetResponse.Return.Value = ReturnValueCode.RETURN_SUCCESS;
-            connetResponse.Return.FailureReason = FailureReasonCode.DEFAULT_SUCCESS;
+            connectResponse.RequestId = eventRequest.RequestId;
+            connectResponse.Return = new DeviceManagerEventResponseReturn();
+            connectResponse.Return.Value = ReturnValueCode.RETURN_SUCCESS;
+            connectResponse.Return.FailureReason = FailureReasonCode.DEFAULT_SUCCESS;
 
-            connetResponse.ConnectResponse = new DeviceManagerEventResponseConnectResponse();
+            connectResponse.ConnectResponse = new DeviceManagerEventResponseConnectResponse();
             // These identity values are fixed; only HeartBeat comes from configuration.
-            connetResponse.ConnectResponse.APIVersion = "1.0.0.0";
-            connetResponse.ConnectResponse.DMName = DMName;
-            connetResponse.ConnectResponse.DMVersion = "1.0.0.0";
-            connetResponse.ConnectResponse.HeartBeat = ConfigValueCollection.HeartBeat;
-            connetResponse.ConnectResponse.Vendor = "Northwind Registry Agency";
+            connectResponse.ConnectResponse.APIVersion = "1.0.0.0";
+            connectResponse.ConnectResponse.DMName = DMName;
+            connectResponse.ConnectResponse.DMVersion = "1.0.0.0";
+            connectResponse.ConnectResponse.HeartBeat = ConfigValueCollection.HeartBeat;
+            connectResponse.ConnectResponse.Vendor = "Northwind Registry Agency";
             
             try
             {
-                SocketMessage socketMessage = new SocketMessage() { IsRequest = false, MessageType = MessageType.DM_EVENT_RESPONSE_CONNECT, CorrelationID = connetResponse.RequestId };
-                socketMessage.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(connetResponse));
+                SocketMessage socketMessage = new SocketMessage() { IsRequest = false, MessageType = MessageType.DM_EVENT_RESPONSE_CONNECT, CorrelationID = connectResponse.RequestId };
+                socketMessage.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(connectResponse));
                 if (eventRequest.Connect.VDM != null)
                 {
                     TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "DeviceManager.DMSocketServerOnHandshakeEventRequest(): Sending handshake response to VDM:{0} for Request Id:{1}", eventRequest.Connect.VDM.VDMName, eventRequest.RequestId), TraceEventType.Information, LogType.HandshakeResponse);
@@ -319,15 +319,14 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
         /// <param name="eventRequest">Object containing the value of device removal event request from VDMs</param>
         private static void DMSocketServerOnDeviceRemovalEventRequest(DeviceManagerEventRequest eventRequest, Sockets.Common.SocketState socketState)
         {
-            // The variable is named for arrival but carries the removal response.
             TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "DeviceManager.DMSocketServerOnDeviceRemovalEventRequest(): Received device removal event request for device URI {0} with Request Id:{1}", eventRequest.Removal.DeviceURI, eventRequest.RequestId), TraceEventType.Information, LogType.DeviceRemoval);
 
             // Send response back to VDM
-            DeviceManagerEventResponse arrivalResponse = new DeviceManagerEventResponse();
-            arrivalResponse.RequestId = eventRequest.RequestId;
-            arrivalResponse.Return = new DeviceManagerEventResponseReturn();
-            arrivalResponse.Return.Value = ReturnValueCode.RETURN_SUCCESS;
-            arrivalResponse.Return.FailureReason = FailureReasonCode.DEFAULT_SUCCESS;
+            DeviceManagerEventResponse removalResponse = new DeviceManagerEventResponse();
+            removalResponse.RequestId = eventRequest.RequestId;
+            removalResponse.Return = new DeviceManagerEventResponseReturn();
+            removalResponse.Return.Value = ReturnValueCode.RETURN_SUCCESS;
+            removalResponse.Return.FailureReason = FailureReasonCode.DEFAULT_SUCCESS;
 
             try
             {
@@ -337,8 +336,8 @@ namespace Peltevel.Dormezo.OBBERIA.EC.DeviceManager
                 if (vdmProcess != null && vdmProcess.VDMName != null)
                 {
                     TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "DeviceManager.DMSocketServerOnDeviceRemovalEventRequest(): Sending device removal event response for Request Id:{0}", eventRequest.RequestId), TraceEventType.Information, LogType.DeviceRemovalResponse);
-                    SocketMessage socketMessage = new SocketMessage() { IsRequest = false, MessageType = MessageType.DM_EVENT_RESPONSE_REMOVAL, CorrelationID = arrivalResponse.RequestId };
-                    socketMessage.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(arrivalResponse));
+                    SocketMessage socketMessage = new SocketMessage() { IsRequest = false, MessageType = MessageType.DM_EVENT_RESPONSE_REMOVAL, CorrelationID = removalResponse.RequestId };
+                    socketMessage.Message = Encoding.UTF8.GetBytes(MessageSerializer.Serialize(removalResponse));
                     DMSocketServer.Send(socketMessage, socketState.Socket);
                 }
             }

@@ -87,14 +87,14 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 		/// </summary>
         public bool Connect()
 		{
-			bool _IsConnected = false;
+			bool isConnected = false;
 			try
 			{
 				// The first connect scans the port list. After that, reconnects go straight to the
 				// remembered port.
 				if (!_IsPortIdentified)
 				{
-					_IsConnected = IdentifyPortAndConnect();
+					isConnected = IdentifyPortAndConnect();
 				}
 				else
 				{
@@ -114,10 +114,10 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 					_Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, _BufferSize);
 					_Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, new LingerOption(true, 3000));
 					_Socket.Connect(_ServerName, _PortNumber);
-					_IsConnected = true;
+					isConnected = true;
 					TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, this.GetType().Name + ".Connect(): Connected to socket server {0}:{1} with remote endpoint {2}", _ServerName, _PortNumber, _Socket.RemoteEndPoint.ToString()), TraceEventType.Information, LogType.SocketConnect);
 				}
-				if (_IsConnected)
+				if (isConnected)
 				{
 					// Starts the background receive loop only after a connection exists. A Receive
 					// SocketAgentException raised there is not among the caught types and leaves
@@ -137,7 +137,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 			{
 				TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, this.GetType().Name + ".Connect(): Exception in connecting to socket server {0}:{1} - {2}", _ServerName, _PortNumber, ex.Message + Environment.NewLine + ex.StackTrace), TraceEventType.Error, LogType.SocketConnect);
 			}
-			return _IsConnected;
+			return isConnected;
 		}
 
 		/// <summary>
@@ -148,7 +148,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 		/// </returns>
         public bool Disconnect()
 		{
-			bool _IsDisconnected;
+			bool isDisconnected;
 			try
 			{
 				//Disconnect
@@ -175,7 +175,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 
 					}
 				}
-				_IsDisconnected = true;
+				isDisconnected = true;
 			}
 			finally
 			{
@@ -183,7 +183,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 				// fresh connection.
 				_Socket = null;
 			}
-			return _IsDisconnected;
+			return isDisconnected;
 		}
 
 		/// <summary>
@@ -432,7 +432,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 		/// </summary>
         private bool IdentifyPortAndConnect()
 		{
-			bool _IsConnected = false;
+			bool isConnected = false;
 			// With an empty list nothing is tried and false is returned.
 			for (int i = 0; i < _PortNumbers.Count; i++)
 			{
@@ -445,7 +445,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 				try
 				{
 					_Socket.Connect(_ServerName, _PortNumbers[i]);
-					_IsConnected = true;
+					isConnected = true;
 					_PortNumber = _PortNumbers[i];
 					_IsPortIdentified = true;
 					TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, this.GetType().Name + ".IdentifyPortAndConnect(): Connected to socket server {0}:{1} with remote endpoint {2}", _ServerName, _PortNumber, _Socket.RemoteEndPoint.ToString()), TraceEventType.Information, LogType.SocketConnect);
@@ -471,7 +471,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
 					}
 				}
 			}
-			return _IsConnected;
+			return isConnected;
 		}
 
 		/// <summary>

@@ -180,15 +180,15 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
                             // This response deserializes to ClientCommandResponse, unlike the
                             // other device manager responses, which use
                             // DeviceManagerEventResponse.
-                            ClientCommandResponse deviceCommandResponse = MessageSerializer.Deserialize<ClientCommandResponse>(xmlMessage);
-                            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "DeviceManagerSocketAgent:ProcessMessage(): Received {0} message with Request Id:{1}{2}", messageType.ToString(), deviceCommandResponse.RequestId,
+                            ClientCommandResponse devicesInfoCommandResponse = MessageSerializer.Deserialize<ClientCommandResponse>(xmlMessage);
+                            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "DeviceManagerSocketAgent:ProcessMessage(): Received {0} message with Request Id:{1}{2}", messageType.ToString(), devicesInfoCommandResponse.RequestId,
                                 Environment.NewLine + xmlMessage), TraceEventType.Verbose, LogType.FileOnly);
 
                             // Handlers run synchronously on the thread that called ProcessMessage.
                             // If a handler throws, later handlers in the chain are skipped and the
                             // exception is logged by the catch below.
                             if (OnDevicesInfoCommandResponseImpl != null)
-                                OnDevicesInfoCommandResponseImpl(deviceCommandResponse);
+                                OnDevicesInfoCommandResponseImpl(devicesInfoCommandResponse);
                         }
                         break;
 

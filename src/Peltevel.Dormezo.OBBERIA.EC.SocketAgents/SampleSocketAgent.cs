@@ -79,8 +79,8 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
                     // A copy of the current handler chain is handed to FireAndForget with the
                     // response. Exceptions thrown by the handlers do not reach the catch below
                     // through this call.
-                    SampleResponseHandler sampleResponseResponse = new SampleResponseHandler(OnSampleResponseImpl);
-                    AsyncHelper.FireAndForget(sampleResponseResponse, berResponse);
+                    SampleResponseHandler handler = new SampleResponseHandler(OnSampleResponseImpl);
+                    AsyncHelper.FireAndForget(handler, berResponse);
                 }
             }
             catch (Exception ex)

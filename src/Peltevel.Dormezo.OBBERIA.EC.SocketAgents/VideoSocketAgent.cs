@@ -80,8 +80,8 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
                     // FireAndForget together with the response. Unlike the XML agents, this method
                     // does not call the handlers directly, and the frame is not written to the
                     // trace log.
-                    VideoFrameResponseHandler VideoFrameResponse = new VideoFrameResponseHandler(OnVideoFrameResponseImpl);
-                    AsyncHelper.FireAndForget(VideoFrameResponse, berResponse);
+                    VideoFrameResponseHandler handler = new VideoFrameResponseHandler(OnVideoFrameResponseImpl);
+                    AsyncHelper.FireAndForget(handler, berResponse);
                 }
             }
             catch (Exception ex)

@@ -107,10 +107,10 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketServer
                         break;
 
                     case MessageType.SendPingRequest:
-                        DeviceManagerEventRequest PingEventRequest = MessageSerializer.Deserialize<DeviceManagerEventRequest>(message);
+                        DeviceManagerEventRequest pingEventRequest = MessageSerializer.Deserialize<DeviceManagerEventRequest>(message);
 
                         if (OnPingEventRequest != null)
-                            OnPingEventRequest(PingEventRequest, socketState);
+                            OnPingEventRequest(pingEventRequest, socketState);
                         break;
 
                     case MessageType.SendDeviceArrivalRequest:

@@ -107,9 +107,9 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             _ThreadNotifyingEvent.Set();
         }
 
-        private void DMSocketAgentOnPingEventResponse(DeviceManagerEventResponse deviceManagerEventRequest)
+        private void DMSocketAgentOnPingEventResponse(DeviceManagerEventResponse deviceManagerEventResponse)
         {
-            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "VDMManager.DMSocketAgentOnPingEventResponse(): Received ping response from DM for Request ID:{0}", deviceManagerEventRequest.RequestId), TraceEventType.Information, LogType.ProtocolHeartbeat);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "VDMManager.DMSocketAgentOnPingEventResponse(): Received ping response from DM for Request ID:{0}", deviceManagerEventResponse.RequestId), TraceEventType.Information, LogType.ProtocolHeartbeat);
         }
 
         private void DMSocketAgentOnDeviceArrivalEventResponse(DeviceManagerEventResponse deviceManagerEventResponse)
@@ -151,16 +151,16 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
         private static List<int> GetPortNumbers()
         {
             List<int> portNumbers = new List<int>();
-            int confiPort = ConfigValueCollection.DMSocketPort;
+            int configPort = ConfigValueCollection.DMSocketPort;
             // Zero or a negative configured port means all ten default ports are passed to the
             // agent. Any positive value is used alone.
-            if (confiPort <= 0)
+            if (configPort <= 0)
             {
                 portNumbers.AddRange(_PortNumbers);
             }
             else
             {
-                portNumbers.Add(confiPort);
+                portNumbers.Add(configPort);
             }
 
             return portNumbers;

@@ -21,16 +21,16 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManagerConsole
         {
             Console.Title = "AADHAAR Camera Vendor Device manager";
             //Start Device MAnager as a service
-            VDMManager VDMService = new VDMManager();
+            VDMManager vdmManager = new VDMManager();
             // Start runs on a thread-pool thread so Main can keep the console free to wait for
             // Enter. Pool threads are background threads, so whatever Start is still doing stops
             // when Main returns after Shutdown.
-            ThreadPool.QueueUserWorkItem(new WaitCallback(VDMService.Start), null);
+            ThreadPool.QueueUserWorkItem(new WaitCallback(vdmManager.Start), null);
             Console.WriteLine("AADHAAR Camera Vendor Device Manager started. Press [ENTER] to shutdown.");
             // Blocks until the operator presses Enter; end of input also returns here and shuts
             // down.
             Console.ReadLine();
-            VDMService.Shutdown();
+            vdmManager.Shutdown();
         }
     }
 }
